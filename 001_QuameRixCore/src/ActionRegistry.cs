@@ -49,8 +49,8 @@ public static class ActionRegistry
                     C("50%", "tool.resize.half"), C("25%", "tool.resize.quarter"), C("75%", "tool.resize.threeQuarters"),
                     C("long:3840", "tool.resize.3840"), C("long:2048", "tool.resize.2048"), C("long:1280", "tool.resize.1280"),
                     C("long:1024", "tool.resize.1024"), C("long:512", "tool.resize.512"), C("custom", "tool.resize.custom"),
-                }), new OptionField("custom", "tool.resize.customLong", OptionKind.Number, "1600", min: 16, max: 16000, whenKey: ("size", "custom")) }),
-            new("crop", WheelMode.Tools, "tool.crop", "\uF331", Images, 30, editor: EditorKind.Crop),
+                }), new OptionField("custom", "tool.resize.customLong", OptionKind.Number, "1600", Min: 16, Max: 16000, VisibleWhen: ("size", "custom")) }),
+            new("crop", WheelMode.Tools, "tool.crop", "\uF331", Images, 30, Editor: EditorKind.Crop),
             new("rotate", WheelMode.Tools, "tool.rotate", "\uF186", ImagesOrPdfs, 40, new[]
             {
                 new OptionField("turn", "tool.rotate.how", OptionKind.Choice, "cw", new[]
@@ -65,8 +65,8 @@ public static class ActionRegistry
             new("metadata", WheelMode.Tools, "tool.stripMetadata", "\uE78A",
                 f => FormatMatrix.AllOf(f, FileKind.Image, FileKind.Pdf)
                      && f.All(p => FormatMatrix.ImageFormat(p) is "jpg" or "png" or "webp" or "pdf"), 50),
-            new("annotate", WheelMode.Tools, "tool.annotate", "\uE8D8", Images, 60, editor: EditorKind.Annotate),
-            new("redact", WheelMode.Tools, "tool.redact", "\uE5F6", Images, 70, editor: EditorKind.Redact),
+            new("annotate", WheelMode.Tools, "tool.annotate", "\uE8D8", Images, 60, Editor: EditorKind.Annotate),
+            new("redact", WheelMode.Tools, "tool.redact", "\uE5F6", Images, 70, Editor: EditorKind.Redact),
             new("background", WheelMode.Tools, "tool.background", "\uF2F8", Images, 85, new[]
             {
                 new OptionField("color", "tool.background.color", OptionKind.Choice, "#FFFFFF", new[]
@@ -74,13 +74,13 @@ public static class ActionRegistry
                     C("#FFFFFF", "color.white"), C("#000000", "color.black"), C("#D9A441", "color.gold"),
                     C("#2B5BD7", "color.lapis"), C("#2BB3A3", "color.turquoise"), C("custom", "color.custom"),
                 }),
-                new OptionField("hex", "color.hex", OptionKind.Text, "#F5F0E6", placeholderKey: "color.hex.placeholder", whenKey: ("color", "custom")),
-                new OptionField("padding", "tool.background.padding", OptionKind.Number, "0", min: 0, max: 50),
+                new OptionField("hex", "color.hex", OptionKind.Text, "#F5F0E6", PlaceholderKey: "color.hex.placeholder", VisibleWhen: ("color", "custom")),
+                new OptionField("padding", "tool.background.padding", OptionKind.Number, "0", Min: 0, Max: 50),
             }),
             new("mono", WheelMode.Tools, "tool.grayscale", "\uF2BE", Images, 88),
             new("watermark", WheelMode.Tools, "tool.watermark", "\uF6DD", Images, 89, new[]
             {
-                new OptionField("text", "tool.watermark.text", OptionKind.Text, "© Torlefen", placeholderKey: "tool.watermark.placeholder"),
+                new OptionField("text", "tool.watermark.text", OptionKind.Text, "© Torlefen", PlaceholderKey: "tool.watermark.placeholder"),
                 new OptionField("position", "tool.watermark.position", OptionKind.Choice, "br", new[]
                 {
                     C("br", "position.bottomRight"), C("bl", "position.bottomLeft"), C("center", "position.center"), C("tile", "position.tile"),
@@ -95,7 +95,7 @@ public static class ActionRegistry
             new("split", WheelMode.Tools, "tool.splitPDF", "\uEB61", Pdfs, 93, new[]
             {
                 new OptionField("mode", "tool.splitPDF.mode", OptionKind.Choice, "each", new[] { C("each", "tool.splitPDF.each"), C("ranges", "tool.splitPDF.ranges") }),
-                new OptionField("ranges", "tool.splitPDF.rangesField", OptionKind.Text, "1-2, 3-", placeholderKey: "tool.splitPDF.placeholder", whenKey: ("mode", "ranges")),
+                new OptionField("ranges", "tool.splitPDF.rangesField", OptionKind.Text, "1-2, 3-", PlaceholderKey: "tool.splitPDF.placeholder", VisibleWhen: ("mode", "ranges")),
             }),
             // media
             new("video-compress", WheelMode.Tools, "tool.compress", "\uF166", f => FormatMatrix.All(f, FileKind.Video), 10,
@@ -112,8 +112,8 @@ public static class ActionRegistry
                 f => f.Count == 1 && FormatMatrix.AllOf(f, FileKind.Video, FileKind.Audio), 20,
                 new[]
                 {
-                    new OptionField("start", "media.start", OptionKind.Text, "0:00", placeholderKey: "media.time.placeholder"),
-                    new OptionField("end", "media.end", OptionKind.Text, "", placeholderKey: "media.time.placeholder"),
+                    new OptionField("start", "media.start", OptionKind.Text, "0:00", PlaceholderKey: "media.time.placeholder"),
+                    new OptionField("end", "media.end", OptionKind.Text, "", PlaceholderKey: "media.time.placeholder"),
                 }),
             new("extract-audio", WheelMode.Tools, "media.extractAudio", "\uE855", f => FormatMatrix.All(f, FileKind.Video), 30,
                 new[] { new OptionField("format", "media.audioFormat", OptionKind.Choice, "m4a", new[]
@@ -123,7 +123,7 @@ public static class ActionRegistry
             new("video-gif", WheelMode.Tools, "tool.makeGIF", "\uF454", f => f.Count == 1 && FormatMatrix.All(f, FileKind.Video), 40,
                 new[]
                 {
-                    new OptionField("start", "media.start", OptionKind.Text, "0:00", placeholderKey: "media.time.placeholder"),
+                    new OptionField("start", "media.start", OptionKind.Text, "0:00", PlaceholderKey: "media.time.placeholder"),
                     new OptionField("duration", "media.gifDuration", OptionKind.Choice, "4", new[]
                     {
                         C("2", "media.sec2"), C("4", "media.sec4"), C("8", "media.sec8"),
@@ -137,15 +137,15 @@ public static class ActionRegistry
             new("rename", WheelMode.Tools, "tool.rename", "\uF66A", f => f.Count >= 2, 940,
                 new[]
                 {
-                    new OptionField("pattern", "tool.rename.pattern", OptionKind.Text, "{name}-{n}", placeholderKey: "tool.rename.placeholder"),
-                    new OptionField("start", "tool.rename.start", OptionKind.Number, "1", min: 0, max: 99999),
+                    new OptionField("pattern", "tool.rename.pattern", OptionKind.Text, "{name}-{n}", PlaceholderKey: "tool.rename.placeholder"),
+                    new OptionField("start", "tool.rename.start", OptionKind.Number, "1", Min: 0, Max: 99999),
                 }),
             new("zip", WheelMode.Tools, "zip", "\uF436", f => f.Count > 0, 960),
             new("unzip", WheelMode.Tools, "unzip", "\uF42F", f => FormatMatrix.All(f, FileKind.Zip), 970),
             // Share ring
-            new("share", WheelMode.Share, "share", "\uF6B0", f => f.Count > 0, 10, closeOnRun: true),
-            new("nearby", WheelMode.Share, "nearby", "\uF5EB", f => f.Count > 0, 20, closeOnRun: true),
-            new("copy-path", WheelMode.Share, "copy-path", "\uF4E5", f => f.Count > 0, 30, closeOnRun: true),
+            new("share", WheelMode.Share, "share", "\uF6B0", f => f.Count > 0, 10, CloseOnRun: true),
+            new("nearby", WheelMode.Share, "nearby", "\uF5EB", f => f.Count > 0, 20, CloseOnRun: true),
+            new("copy-path", WheelMode.Share, "copy-path", "\uF4E5", f => f.Count > 0, 30, CloseOnRun: true),
             new("quick-compress", WheelMode.Share, "tool.compress", "\uF166", ImagesOrPdfs, 50),
             new("quick-compress-video", WheelMode.Share, "tool.compress", "\uF166",
                 f => FormatMatrix.All(f, FileKind.Video), 50),

@@ -1,4 +1,3 @@
-using QuameRix.Core.Models;
 using SkiaSharp;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;

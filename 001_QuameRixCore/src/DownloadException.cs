@@ -9,12 +9,13 @@ namespace QuameRix.Core;
 public sealed class DownloadException : Exception
 {
     /// <summary>
-    /// text is both the base message and Text, so Message and Text are always equal.
+    /// text is both the base message and Text, so Message and Text are always equal; without
+    /// text, both are the code.
     /// </summary>
-    public DownloadException(string code, string text) : base(text)
+    public DownloadException(string code, string? text = null) : base(text ?? code)
     {
         Code = code;
-        Text = text;
+        Text = text ?? code;
     }
 
     public string Code { get; }

@@ -38,6 +38,19 @@ public sealed class DownloadManager : IDisposable
     public event Action<DownloadQueue>? QueueFinished;
     private DateTime lastSave;
 
+    public DownloadManager(string statePath, HttpClient? http, string userAgent,
+        Func<DownloadJob, CancellationToken, Task<(string Url, string? FileName)>>? resolve)
+    {
+        this.statePath = statePath;
+        this.http = http ?? new HttpClient();
+        this.resolve = resolve;
+        Jobs = [];
+        Queues = [new DownloadQueue { Name = MainQueue }];
+        Limiter = new SpeedLimiter();
+        this.http.DefaultRequestHeaders.UserAgent.TryParseAdd(userAgent);
+        Load();
+    }
+
     private void Load()
     {
         try
@@ -95,8 +108,8 @@ public sealed class DownloadManager : IDisposable
     {
         var job = new DownloadJob { Url = url, ApiKind = apiKind, Folder = folder, Queue = queue,
             FileName = fileName ?? "" };
-        job.Category = fileName == null ? apiKind is DownloadKind.YouTube or DownloadKind.Media
-            ? Category.Video : apiKind == DownloadKind.Audio ? Category.Audio : Category.Other
+        job.Category = fileName == null ? apiKind is DownloadKind.Video or DownloadKind.VideoMax
+            ? Category.Video : apiKind is DownloadKind.Mp3 or DownloadKind.AudioOriginal ? Category.Music : Category.General
             : Categories.Of(fileName);
         job.Folder = categoryFolders ? Path.Combine(folder, Categories.Folder(job.Category)) : folder;
         job.RootFolder = folder;

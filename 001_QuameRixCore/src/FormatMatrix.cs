@@ -1,6 +1,3 @@
-using QuameRix.Core.Plumbing;
-using QuameRix.Core.Plumbing.Media;
-
 namespace QuameRix.Core;
 
 public static class FormatMatrix

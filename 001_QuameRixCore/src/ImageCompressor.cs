@@ -1,4 +1,3 @@
-using QuameRix.Core.Models;
 using SkiaSharp;
 
 namespace QuameRix.Core;

@@ -15,7 +15,7 @@ public static class PdfTools
     /// يفتح ملفّ PDF، ويحوّل أخطاء القراءة (ملفّ تالف أو محميّ بكلمة
     /// مرور) إلى <see cref="InvalidDataException"/> برسالة مفهومة.
     /// </summary>
-    public static PdfDocument Open(string path, PdfDocumentOpenMode mode)
+    public static PdfDocument Open(string path, PdfDocumentOpenMode mode = PdfDocumentOpenMode.Modify)
     {
         try
         {
@@ -142,7 +142,7 @@ public static class PdfTools
     }
 
     /// <summary>
-    /// ضغط <b>بلا Ghostscript</b>. <c>Basic</c> يضغط مجاري المحتوى فحسب؛
+    /// ضغط <b>بلا Ghostscript</b>. <c>Lossless</c> يضغط مجاري المحتوى فحسب؛
     /// المستويات الأخرى تعيد أيضاً ترميز صور JPEG/Flate بدقّة مخفّضة وجودة
     /// أقلّ عبر SkiaSharp. أيّ صورة تعذّر فكّها بسلامة تُترك كما هي —
     /// الملفّ يبقى قابلاً للفتح دائماً.
@@ -153,8 +153,8 @@ public static class PdfTools
         pdf.Options.CompressContentStreams = true;
         pdf.Options.NoCompression = false;
         pdf.Options.FlateEncodeMode = PdfFlateEncodeMode.BestCompression;
-        // Basic stops here, but the flate options above still apply to every level.
-        if (level == CompressionLevel2.Basic)
+        // Lossless stops here, but the flate options above still apply to every level.
+        if (level == CompressionLevel2.Lossless)
         {
             return 0;
         }

@@ -1,6 +1,3 @@
-using QuameRix.Core.Plumbing;
-using QuameRix.Core.Plumbing.Media;
-
 namespace QuameRix.Core;
 
 /// <summary>
@@ -27,7 +24,8 @@ public sealed record ToolAction(
     int Order = 100,
     IReadOnlyList<OptionField>? Fields = null,
     EditorKind Editor = EditorKind.None,
-    bool AppHandled = false)
+    bool AppHandled = false,
+    bool CloseOnRun = false)
 {
     public bool NeedsInput => (Fields is { Count: > 0 }) || Editor != EditorKind.None;
 

@@ -12,7 +12,7 @@ public sealed record WheelPayload(IReadOnlyList<string> Files, string? Link = nu
     /// </summary>
     public bool IsLink => Link is not null;
 
-    public static WheelPayload ForFiles(IEnumerable<string> files) =>
+    public static WheelPayload ForFiles(params IEnumerable<string> files) =>
         new(files.ToArray(), null);
 
     public static WheelPayload ForLink(string link) =>
