@@ -190,6 +190,47 @@ public sealed class LicenseService : ILicenseGate
         Changed?.Invoke();
     }
 
+    /// Refresh the stored token with the server, by the token itself or else by the stored
+    /// serial. The answer is kept only when it verifies and is bound to this machine, as in
+    /// ActivateAsync; a suspended or revoked answer marks the license paused. A failure is
+    /// rethrown and brings the next attempt to <see cref="RetryAfterFailure"/>.
+    public async Task RefreshAsync(LicenseClient client, CancellationToken token = default)
+    {
+        var stored = ls.Get("token");
+        var serial = Serial;
+        // Nothing was ever activated on this machine, so there is nothing to refresh.
+        if (string.IsNullOrEmpty(stored) && string.IsNullOrEmpty(serial)) return;
+        string returned;
+        Uri? portal;
+        try
+        {
+            (returned, portal) = !string.IsNullOrEmpty(stored)
+                ? await client.RefreshByTokenAsync(stored, lt, token)
+                : await client.RefreshAsync(serial!, lt, token);
+            if (!IsOurs(returned)) throw new LicenseException("server", new Dictionary<string, string>());
+        }
+        catch (LicenseException x) when (x.Code is "suspended" or "revoked")
+        {
+            refreshFailedAt = null;
+            lock (gate) ls.Set("paused", "1");
+            Changed?.Invoke();
+            return;
+        }
+        catch (LicenseException)
+        {
+            refreshFailedAt = now();
+            throw;
+        }
+        refreshFailedAt = null;
+        lock (gate)
+        {
+            ls.Set("token", returned);
+            if (portal is not null) ls.Set("portal", portal.ToString());
+            ls.Set("paused", null);
+        }
+        Changed?.Invoke();
+    }
+
     /// <summary>
     /// Null when the token does not parse or verify. A token issued for another device id is
     /// rejected here, not stored.

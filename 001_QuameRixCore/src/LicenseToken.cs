@@ -43,13 +43,7 @@ public sealed record LicenseToken(string Raw, int V, string Lic, string Did, str
             // The length check is part of verification — the verifier must not be handed
             // more or less than 64 raw bytes (RFC 8032 §5.1.7).
             if (claimBytes == null || sigBytes == null || sigBytes.Length != 64) return null;
-            var verifier = new Ed25519Signer();
-            verifier.Init(forSigning: false, new Ed25519PublicKeyParameters(publicKey, 0));
-            // The signature covers the ASCII text of the first segment as sent, not the decoded
-            // claims, so re-encoding the claims would break verification.
-            var signedBytes = Encoding.UTF8.GetBytes(segments[0]);
-            verifier.BlockUpdate(signedBytes, 0, signedBytes.Length);
-            if (!verifier.VerifySignature(sigBytes)) return null;
+            if (!Verifies(segments[0], sigBytes, publicKey)) return null;
 
             // JSON is only parsed after the signature holds; any "v" other than 1, or a
             // non-object, is rejected.
@@ -76,6 +70,18 @@ public sealed record LicenseToken(string Raw, int V, string Lic, string Did, str
             // it is turned into null like any other bad input.
             return null;
         }
+    }
+
+    /// <summary>Ed25519 check of a signature over the envelope's first segment.</summary>
+    public static bool Verifies(string firstSegment, byte[] signature, byte[] publicKey)
+    {
+        var verifier = new Ed25519Signer();
+        verifier.Init(forSigning: false, new Ed25519PublicKeyParameters(publicKey, 0));
+        // The signature covers the ASCII text of the first segment as sent, not the decoded
+        // claims, so re-encoding the claims would break verification.
+        var signedBytes = Encoding.UTF8.GetBytes(firstSegment);
+        verifier.BlockUpdate(signedBytes, 0, signedBytes.Length);
+        return verifier.VerifySignature(signature);
     }
 
     /// <summary>Unpadded base64url → standard base64 → decode; null if it isn't valid base64.</summary>
