@@ -15,9 +15,7 @@ public static class IndexedPng
     {
         // An indexed PNG holds at most 256 palette entries. Fewer than 2 is raised to 2.
         colors = Math.Clamp(colors, 2, 256);
-        using var bitmap = source.ColorType == SKColorType.Rgba8888 && source.AlphaType == SKAlphaType.Unpremul
-            ? source.Copy()
-            : Unpremultiply(source.Copy(SKColorType.Rgba8888) ?? throw new InvalidDataException("png"));
+        using var bitmap = BmpCodec.Unpremul(source);
         var width = bitmap.Width;
         var height = bitmap.Height;
         var px = bitmap.GetPixelSpan().ToArray();
@@ -27,45 +25,7 @@ public static class IndexedPng
         for (var i = 3; i < px.Length; i += 4)
             if (px[i] < 255) { alpha = true; break; }
 
-        // Histogram bucket key. With alpha present, each RGBA channel keeps its top 4 bits (16-bit
-        // key). Otherwise RGB keeps 5 bits each (15-bit key). For example, an opaque (200,100,50)
-        // maps to 25<<10 | 12<<5 | 6.
-        int Key(int i) => alpha
-            ? px[i] >> 4 << 12 | px[i + 1] >> 4 << 8 | px[i + 2] >> 4 << 4 | px[i + 3] >> 4
-            : px[i] >> 3 << 10 | px[i + 1] >> 3 << 5 | px[i + 2] >> 3;
-        var hist = new Dictionary<int, (long R, long G, long B, long A, long Count)>();
-        for (var i = 0; i < px.Length; i += 4)
-        {
-            var key = Key(i);
-            hist.TryGetValue(key, out var c);
-            hist[key] = (c.R + px[i], c.G + px[i + 1], c.B + px[i + 2], c.A + px[i + 3], c.Count + 1);
-        }
-
-        // Each bucket enters median cut as its mean colour, weighted by its pixel count.
-        var palette = MedianCut(hist.Values.Select(b => ((double)b.R / b.Count, (double)b.G / b.Count, (double)b.B / b.Count, (double)b.A / b.Count, b.Count)).ToList(), colors);
-
-        // Pixels sharing a bucket key reuse the palette match found for the bucket's first pixel,
-        // so the palette search runs once per bucket, not once per pixel.
-        var map = new Dictionary<int, byte>();
-        var index = new byte[width * height];
-        for (int p = 0, i = 0; p < index.Length; p++, i += 4)
-        {
-            var key = Key(i);
-            if (!map.TryGetValue(key, out var match))
-            {
-                var best = 0;
-                var bestDist = double.MaxValue;
-                for (var c = 0; c < palette.Count; c++)
-                {
-                    var (r, g, b, a) = palette[c];
-                    // Channel-weighted RGBA distance.
-                    var d = 3 * Sq(r - px[i]) + 4 * Sq(g - px[i + 1]) + 2 * Sq(b - px[i + 2]) + 3 * Sq(a - px[i + 3]);
-                    if (d < bestDist) { bestDist = d; best = c; }
-                }
-                map[key] = match = (byte)best;
-            }
-            index[p] = match;
-        }
+        var (palette, index) = Quantize(px, alpha, colors);
 
         using var output = new MemoryStream();
         output.Write([137, 80, 78, 71, 13, 10, 26, 10]);
@@ -99,19 +59,56 @@ public static class IndexedPng
         return output.ToArray();
     }
 
-    private static SKBitmap Unpremultiply(SKBitmap premul)
+    /// <summary>
+    /// Builds a palette of at most <paramref name="colors"/> entries for RGBA bytes and maps every
+    /// pixel to it; <paramref name="alpha"/> lets alpha take part in bucketing. GifEncoder shares it.
+    /// </summary>
+    internal static (List<(double R, double G, double B, double A)> Palette, byte[] Index) Quantize(byte[] px, bool alpha, int colors)
     {
-        var info = new SKImageInfo(premul.Width, premul.Height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
-        var result = new SKBitmap(info);
-        using (var pixmap = premul.PeekPixels())
-            pixmap.ReadPixels(info, result.GetPixels(), result.RowBytes, 0, 0);
-        // The premultiplied copy is disposed here, so the caller must not use it afterwards.
-        premul.Dispose();
-        return result;
+        // Histogram bucket key. With alpha present, each RGBA channel keeps its top 4 bits (16-bit
+        // key). Otherwise RGB keeps 5 bits each (15-bit key). For example, an opaque (200,100,50)
+        // maps to 25<<10 | 12<<5 | 6.
+        int Key(int i) => alpha
+            ? px[i] >> 4 << 12 | px[i + 1] >> 4 << 8 | px[i + 2] >> 4 << 4 | px[i + 3] >> 4
+            : px[i] >> 3 << 10 | px[i + 1] >> 3 << 5 | px[i + 2] >> 3;
+        var hist = new Dictionary<int, (long R, long G, long B, long A, long Count)>();
+        for (var i = 0; i < px.Length; i += 4)
+        {
+            var key = Key(i);
+            hist.TryGetValue(key, out var c);
+            hist[key] = (c.R + px[i], c.G + px[i + 1], c.B + px[i + 2], c.A + px[i + 3], c.Count + 1);
+        }
+
+        // Each bucket enters median cut as its mean colour, weighted by its pixel count.
+        var palette = MedianCut(hist.Values.Select(b => ((double)b.R / b.Count, (double)b.G / b.Count, (double)b.B / b.Count, (double)b.A / b.Count, b.Count)).ToList(), colors);
+
+        // Pixels sharing a bucket key reuse the palette match found for the bucket's first pixel,
+        // so the palette search runs once per bucket, not once per pixel.
+        var map = new Dictionary<int, byte>();
+        var index = new byte[px.Length / 4];
+        for (int p = 0, i = 0; p < index.Length; p++, i += 4)
+        {
+            var key = Key(i);
+            if (!map.TryGetValue(key, out var match))
+            {
+                var best = 0;
+                var bestDist = double.MaxValue;
+                for (var c = 0; c < palette.Count; c++)
+                {
+                    var (r, g, b, a) = palette[c];
+                    // Channel-weighted RGBA distance.
+                    var d = 3 * Sq(r - px[i]) + 4 * Sq(g - px[i + 1]) + 2 * Sq(b - px[i + 2]) + 3 * Sq(a - px[i + 3]);
+                    if (d < bestDist) { bestDist = d; best = c; }
+                }
+                map[key] = match = (byte)best;
+            }
+            index[p] = match;
+        }
+        return (palette, index);
     }
 
     private static double Sq(double v) => v * v;
-    private static byte Byte(double v) => (byte)Math.Clamp(Math.Round(v), 0, 255);
+    internal static byte Byte(double v) => (byte)Math.Clamp(Math.Round(v), 0, 255);
 
     /// Binary-split median cut: the box with the largest axis range,
     /// weighted by its pixel count, splits at the count median.
