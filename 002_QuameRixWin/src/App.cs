@@ -171,7 +171,7 @@ public partial class App : System.Windows.Application
         // The one resolver for a download link: ordered, with the disabled petals left off.
         LinkResolver = (link, s) => PetalOrdering.Apply(
             DownloadActions.For(link).Where(a => !s.DisabledPetals.Contains(a.Id)),
-            s.Favourites, s.OrderFor(WheelMode.Link));
+            s.Favourites, s.OrderFor(WheelMode.Download));
 
         tray = new System.Windows.Forms.NotifyIcon
         {
@@ -526,10 +526,10 @@ public partial class App : System.Windows.Application
         {
             Native.GetCursorPos(out point);
         }
-        // Without an explicit mode: links use Link, an all-image selection uses Images, and
-        // anything else uses Files.
-        var wheelMode = mode ?? (payload.IsLink ? WheelMode.Link
-                          : FormatMatrix.All(payload.Files, FileKind.Image) ? WheelMode.Images : WheelMode.Files);
+        // Without an explicit mode: links use Download, an all-image selection uses Convert, and
+        // anything else uses Tools.
+        var wheelMode = mode ?? (payload.IsLink ? WheelMode.Download
+                          : FormatMatrix.All(payload.Files, FileKind.Image) ? WheelMode.Convert : WheelMode.Tools);
         clickWheel = WheelWindow.Open(settings.Language, payload, wheelMode, point, Resolve, runner!.Run);
     }
 

@@ -38,7 +38,7 @@ sealed class DownloadCenter : IDisposable
         Manager.Changed += job => app.Dispatcher.BeginInvoke(() =>
         {
             ListChanged?.Invoke();
-            if (job.State == JobState.Finished) Completed(job);
+            if (job.State == JobState.Completed) Completed(job);
         });
         Manager.QueueFinished += queue => app.Dispatcher.BeginInvoke(() => QueueDone(queue));
         // A queue runs only while the scheduler or a started Add has opened it, and only while the
@@ -198,7 +198,7 @@ sealed class DownloadCenter : IDisposable
                     () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("shutdown.exe")
                     { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "/a" } }));
                 break;
-            case AfterQueue.CloseTool:
+            case AfterQueue.ExitApp:
                 app.Shutdown();
                 break;
         }
@@ -349,7 +349,7 @@ sealed class DownloadCenter : IDisposable
                 lastCopied = link;
                 // A link from the platform list catches even without the format knowing it;
                 // anything else catches by its category (§10.4 case 1).
-                if (Categories.Of(new Uri(link).AbsolutePath) == Category.None && Links.Service(link).Length == 0)
+                if (Categories.Of(new Uri(link).AbsolutePath) == Category.General && Links.Service(link).Length == 0)
                     return;
                 // Service links are offered as video; other links leave the kind to the manager.
                 DownloadKind? kind = Links.Service(link).Length > 0 ? DownloadKind.Video : null;

@@ -8,11 +8,9 @@ namespace QuameRix.Win;
 
 internal sealed class DownloadDetailsWindow : MicaWindow
 {
-    public DownloadDetailsWindow(DownloadJob job, DownloadCenter center)
+    public DownloadDetailsWindow(App app, DownloadCenter center, DownloadJob job)
+        : base(app.Settings.Language, new JobRow(job, app.Settings.Language).Name, 720, 720)
     {
-        Lang = DownloadCenter.Language(center.App.Settings.UiLanguage);
-        Title = job.Name;
-        Width = Height = 720;
         var root = new DockPanel { Margin = new Thickness(24, 64, 24, 24) };
         var info = new TextBlock { TextWrapping = TextWrapping.Wrap };
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };

@@ -112,7 +112,7 @@ internal sealed class DownloadsWindow : MicaWindow
             // waiting jobs are paused.
             foreach (var job in center.Manager.Jobs.ToList())
             {
-                if (job.State is JobState.Active or JobState.Waiting)
+                if (job.State is JobState.Running or JobState.Queued)
                 {
                     center.Manager.Pause(job);
                 }
@@ -273,10 +273,10 @@ internal sealed class DownloadsWindow : MicaWindow
             WheelPayload? payload = DropData.Read(e.Data);
             if (payload is { IsLink: true })
             {
-                // A link that Links.Service recognises is added as a direct download; otherwise
-                // the kind is left null for the center to decide.
+                // A link that Links.Service recognises is added as video, which the API resolves;
+                // otherwise the kind is left null for the center to decide.
                 center.Add(payload.Link, Links.Service(payload.Link).Length > 0
-                    ? DownloadKind.Direct : null);
+                    ? DownloadKind.Video : null);
             }
         };
 
@@ -287,7 +287,7 @@ internal sealed class DownloadsWindow : MicaWindow
         {
             foreach (var row in rows)
             {
-                if (row.Job.State == JobState.Active)
+                if (row.Job.State == JobState.Running)
                 {
                     row.Refresh();
                 }

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 namespace QuameRix.Win;
@@ -51,6 +52,21 @@ internal static class GlassPalette
     /// Like Text, this falls back to Segoe UI where the Variable face is missing.
     /// </summary>
     public static readonly FontFamily Display = new("Segoe UI Variable Display, Segoe UI");
+
+    /// <summary>A frozen style for <paramref name="target"/> in the palette's look: the navy
+    /// header ground, muted text and a hairline below.</summary>
+    public static Style Style(Type target)
+    {
+        var style = new Style(target);
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, Navy.Header));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.ForegroundProperty, Navy.Muted));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderBrushProperty, Navy.Line));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderThicknessProperty, new Thickness(0, 0, 0, 1)));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.FontFamilyProperty, Text));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.PaddingProperty, new Thickness(8, 6, 8, 6)));
+        style.Seal();
+        return style;
+    }
 
     /// <param name="blur">Shadow spread for a plate or card.</param>
     /// <param name="depth">Offset below the plate.</param>

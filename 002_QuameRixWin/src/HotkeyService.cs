@@ -29,7 +29,7 @@ internal sealed class HotkeyService : IDisposable
         if (h is null) return false;
         int id = nextId++;
         // MOD_NOREPEAT stops a held key from firing the action again and again.
-        if (!Native.RegisterHotKey(source.Handle, id, h.Modifiers | Native.MOD_NOREPEAT, h.Key))
+        if (!Native.RegisterHotKey(source.Handle, id, h.Modifiers | Native.ModNoRepeat, h.Key))
             return false;
         actions[id] = action;
         return true;
@@ -45,7 +45,7 @@ internal sealed class HotkeyService : IDisposable
     private nint Hook(nint hwnd, int msg, nint w, nint l, ref bool handled)
     {
         // Only ids registered here are handled. All other messages pass on unhandled.
-        if (msg == Native.WM_HOTKEY && actions.TryGetValue((int)w, out var a))
+        if (msg == Native.WmHotkey && actions.TryGetValue((int)w, out var a))
         {
             handled = true;
             a();

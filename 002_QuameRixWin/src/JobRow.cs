@@ -21,10 +21,10 @@ sealed class JobRow(DownloadJob job, string language) : INotifyPropertyChanged
     /// Finished always reads 100; otherwise it is capped at 100, and an unknown or zero total reads
     /// 0, avoiding division by zero. For example, 30 of 120 bytes gives 25.
     /// </summary>
-    public double Progress => job.State == JobState.Finished ? 100 : job.Total is > 0 ? Math.Min(100, 100.0 * job.Downloaded / job.Total.Value) : 0;
-    public string Speed => Ltr(job.State == JobState.Downloading && job.SpeedBytesPerSecond > 0
+    public double Progress => job.State == JobState.Completed ? 100 : job.Total is > 0 ? Math.Min(100, 100.0 * job.Downloaded / job.Total.Value) : 0;
+    public string Speed => Ltr(job.State == JobState.Running && job.SpeedBytesPerSecond > 0
         ? WheelGeometry.Size((long)job.SpeedBytesPerSecond) + "/s" : "");
-    public string Eta => Ltr(job.State == JobState.Downloading && job.Eta is { } t ? MediaFormats.FormatTime(t) : "");
+    public string Eta => Ltr(job.State == JobState.Running && job.Eta is { } t ? MediaFormats.FormatTime(t) : "");
 
     /// <summary>
     /// A failure's error is shown translated when it is a string key, otherwise as is.
@@ -35,6 +35,7 @@ sealed class JobRow(DownloadJob job, string language) : INotifyPropertyChanged
 
     /// <summary>The date and time the job was added — seconds are noise in a list (§15.11).</summary>
     public string Added => Ltr(job.Added.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
+    public string Folder => Ltr(job.Folder);
 
     public string Glyph
     {
@@ -42,7 +43,7 @@ sealed class JobRow(DownloadJob job, string language) : INotifyPropertyChanged
         {
             var ext = Path.GetExtension(job.FileName).TrimStart('.').ToLowerInvariant();
             // With no extension yet, audio jobs show the mp3 icon and everything else shows mp4.
-            return FormatMatrix.Icon(ext == "" ? (job.ApiKind is DownloadKind.Audio or DownloadKind.AudioWav ? "mp3" : "mp4") : ext);
+            return FormatMatrix.Icon(ext == "" ? (job.ApiKind is DownloadKind.Mp3 or DownloadKind.AudioOriginal ? "mp3" : "mp4") : ext);
         }
     }
 

@@ -149,7 +149,7 @@ internal class MicaWindow : Window
     /// control template binds the system accent brushes, so a new ControlTemplate replaces it. Its triggers
     /// keep the hover/press/disabled states.
     /// </summary>
-    internal static Button StudioButton(string text, Brush fill, Brush foreground, Brush? border)
+    internal static Button StudioButton(string text, Brush fill, Brush foreground, Brush? border = null)
     {
         // The template is built per call, so each button owns its own visual tree.
         var template = new ControlTemplate(typeof(Button));

@@ -32,7 +32,7 @@ internal static class Native
     internal static bool Down(int key) => (GetAsyncKeyState(key) & 0x8000) != 0;
 
     /// <summary>Live polling: callers never miss a release between events.</summary>
-    internal static QuameRix.Core.Modifiers Keys => (Down(0x11) ? QuameRix.Core.Modifiers.Control : 0) | (Down(0x10) ? QuameRix.Core.Modifiers.Shift : 0) | (Down(0x12) ? QuameRix.Core.Modifiers.Alt : 0);
+    internal static QuameRix.Core.Modifiers Keys => (Down(0x11) ? QuameRix.Core.Modifiers.Ctrl : 0) | (Down(0x10) ? QuameRix.Core.Modifiers.Shift : 0) | (Down(0x12) ? QuameRix.Core.Modifiers.Alt : 0);
     // Per-monitor awareness: the scale comes from the DPI of the monitor under the point,
     // so tools adapt per monitor and never compound a global scale twice.
     [DllImport("shcore.dll")] internal static extern int GetDpiForMonitor(nint monitor, int type, out uint dpiX, out uint dpiY);
@@ -96,6 +96,9 @@ internal static class Native
     internal const uint SwpNoSize = 0x1, SwpNoMove = 0x2, SwpNoZOrder = 0x4, SwpNoActivate = 0x10, SwpShowWindow = 0x40;
     internal const int WmMouseActivate = 0x21, MaNoActivate = 3;
     internal const int WmDpiChanged = 0x2E0, WmHotkey = 0x0312;
+    internal const uint ModNoRepeat = 0x4000;
+    internal const nint HwndTopmost = -1;
+    internal const int VkEscape = 0x1B;
 
     /// <summary>
     /// Sequential layout matches the low-level mouse hook record that arrives through lParam when

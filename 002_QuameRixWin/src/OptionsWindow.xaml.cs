@@ -30,7 +30,7 @@ internal sealed class OptionsWindow : MicaWindow
 
         var panel = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
         panel.Children.Add(Heading(Strings.Get(action.Label, language), 22));
-        if (fileCount > 1) panel.Children.Add(Body(Strings.Format("n-files", language, fileCount), gray: true));
+        if (fileCount > 1) panel.Children.Add(Body(Strings.Format("n-files", language, fileCount), secondary: true));
 
         foreach (var field in fields)
         {

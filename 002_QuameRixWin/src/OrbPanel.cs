@@ -6,7 +6,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using QuameRix.Core;
-using Native;
 using WinMedia = System.Windows.Media;
 using WinPoint = System.Windows.Point;
 
@@ -219,7 +218,7 @@ internal sealed partial class OrbPanel : Window
         // ids that Find cannot resolve are dropped by OfType. DistinctBy keeps the first
         // occurrence, so a favourite that is also a default shows once, in its favourite position.
         var tools = ActionRegistry.All
-            .Where(a => favourites.Contains(a.Id) && a.Mode != WheelMode.Text)
+            .Where(a => favourites.Contains(a.Id))
             .Concat(defaults.Select(ActionRegistry.Find).OfType<ToolAction>())
             .DistinctBy(a => a.Id);
         // Six tools fill the three-column grid in two rows. Extra favourites push defaults out.

@@ -78,7 +78,7 @@ internal sealed class SettingsWindow : MicaWindow
             if (dialog.ShowDialog(this) == true) output.Text = dialog.FolderName;
         };
         files.Children.Add(Field(T("output"), Row(output, browse)));
-        files.Children.Add(Body(T("defaults"), muted: true, size: 12.5));
+        files.Children.Add(Body(T("defaults"), secondary: true, size: 12.5));
         panel.Children.Add(Card(files));
 
         return panel;
@@ -108,7 +108,7 @@ internal sealed class SettingsWindow : MicaWindow
         Keys("tools", draft.ToolsKeys, value => draft.ToolsKeys = value);
         Keys("sharing", draft.ShareKeys, value => draft.ShareKeys = value);
 
-        body.Children.Add(Body(T("intro"), muted: true, size: 12.5));
+        body.Children.Add(Body(T("intro"), secondary: true, size: 12.5));
         // Presets and the displayed options share indexes. The empty preset is shown under the
         // "off" label but stored as the empty string.
         string[] options = Hotkey.Presets.Select(p => p.Length == 0 ? T("hotkey.off") : p).ToArray();
@@ -143,23 +143,23 @@ internal sealed class SettingsWindow : MicaWindow
 
     /// <summary>Names a combination as its keys joined by " + " ("Ctrl + Shift").</summary>
     internal static string Describe(Modifiers modifiers)
-        => string.Join(" + ", new[] { (Modifiers.Control, "Ctrl"), (Modifiers.Shift, "Shift"), (Modifiers.Alt, "Alt") }
+        => string.Join(" + ", new[] { (Modifiers.Ctrl, "Ctrl"), (Modifiers.Shift, "Shift"), (Modifiers.Alt, "Alt") }
             .Where(part => modifiers.HasFlag(part.Item1)).Select(part => part.Item2));
 
     /// <summary>The combinations offered for each group of shortcuts.</summary>
-    internal static readonly Modifiers[] Combinations = [Modifiers.Shift, Modifiers.Alt, Modifiers.Control, Modifiers.Shift | Modifiers.Alt, Modifiers.Control | Modifiers.Shift, Modifiers.Control | Modifiers.Alt, Modifiers.Control | Modifiers.Shift | Modifiers.Alt];
+    internal static readonly Modifiers[] Combinations = [Modifiers.Shift, Modifiers.Alt, Modifiers.Ctrl, Modifiers.Shift | Modifiers.Alt, Modifiers.Ctrl | Modifiers.Shift, Modifiers.Ctrl | Modifiers.Alt, Modifiers.Ctrl | Modifiers.Shift | Modifiers.Alt];
 
     private UIElement Petals()
     {
         StackPanel panel = new();
         panel.Children.Add(Heading(T("section.petals")));
-        panel.Children.Add(Body(T("petals.hint"), muted: true, size: 12.5));
+        panel.Children.Add(Body(T("petals.hint"), secondary: true, size: 12.5));
 
-        foreach (WheelMode mode in new[] { WheelMode.Selected, WheelMode.Clicked, WheelMode.Background, WheelMode.Download })
+        foreach (WheelMode mode in new[] { WheelMode.Convert, WheelMode.Tools, WheelMode.Share, WheelMode.Download })
         {
             StackPanel group = new();
-            // The heading key comes from the mode name in lower case, so WheelMode.Background
-            // reads "mode.background".
+            // The heading key comes from the mode name in lower case, so WheelMode.Share
+            // reads "mode.share".
             group.Children.Add(new TextBlock { Text = T("mode." + mode.ToString().ToLowerInvariant()), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6), Foreground = Look.Foreground });
             StackPanel list = new();
             group.Children.Add(list);
@@ -297,7 +297,7 @@ internal sealed class SettingsWindow : MicaWindow
         TextBlock heading = Heading(T(everythingFree ? "pro.titleFree" : "pro.title"));
         heading.Margin = new Thickness(0, everythingFree ? 0 : 12, 0, 6);
         group.Children.Add(heading);
-        group.Children.Add(Body(T(everythingFree ? "pro.bodyFree" : "pro.body"), muted: true));
+        group.Children.Add(Body(T(everythingFree ? "pro.bodyFree" : "pro.body"), secondary: true));
         TextBlock status = Body("");
         status.Margin = new Thickness(0, 12, 0, 0);
 
@@ -310,7 +310,7 @@ internal sealed class SettingsWindow : MicaWindow
         System.Windows.Automation.AutomationProperties.SetAutomationId(activate, "pro.activate");
         Button deactivate = PlainButton(T("lic.deactivate"));
         deactivate.Margin = new Thickness(0, 10, 8, 0);
-        TextBlock message = Body("", muted: true, size: 12.5);
+        TextBlock message = Body("", secondary: true, size: 12.5);
         Button subscribe = StudioButton(T("pro.subscribe"), Brushes.Transparent, Navy.Gold, Navy.Gold);
         subscribe.Margin = new Thickness(0, 14, 8, 0);
         subscribe.Click += (_, _) => OpenLink(LicenseConfig.Pricing);
@@ -319,7 +319,7 @@ internal sealed class SettingsWindow : MicaWindow
         // The button only shows when a portal exists. The pattern re-checks in case it has gone
         // since the last refresh.
         manage.Click += (_, _) => { if (license.Portal is { } p) OpenLink(p); };
-        TextBlock device = Body(Strings.Format("pro.device", Lang, Environment.MachineName), muted: true, size: 12);
+        TextBlock device = Body(Strings.Format("pro.device", Lang, Environment.MachineName), secondary: true, size: 12);
 
         // The email and password are typed on the site that shows the code: nothing here accepts them, so nothing has
         // to guard or forget them.
@@ -328,7 +328,7 @@ internal sealed class SettingsWindow : MicaWindow
         signin.Margin = new Thickness(0, 12, 0, 0);
         System.Windows.Automation.AutomationProperties.SetAutomationId(signin, "pro.signin");
 
-        TextBlock waiting = Body(T("acct.waiting"), muted: true, size: 12.5);
+        TextBlock waiting = Body(T("acct.waiting"), secondary: true, size: 12.5);
         waiting.Margin = new Thickness(0, 10, 0, 4);
         TextBlock code = new()
         {
@@ -344,11 +344,11 @@ internal sealed class SettingsWindow : MicaWindow
         codePanel.Children.Add(waiting);
         codePanel.Children.Add(code);
         codePanel.Children.Add(Row(again, cancel));
-        TextBlock divider = Body(T("acct.or"), muted: true, size: 12.5);
+        TextBlock divider = Body(T("acct.or"), secondary: true, size: 12.5);
         divider.Margin = new Thickness(0, 16, 0, 0);
         StackPanel keyPanel = new();
         StackPanel accountPanel = new();
-        TextBlock account = Body("", muted: false, size: 14);
+        TextBlock account = Body("", secondary: false, size: 14);
         account.Margin = new Thickness(0, 12, 0, 0);
         System.Windows.Automation.AutomationProperties.SetAutomationId(account, "pro.account");
         Button signout = PlainButton(T("acct.signout"));
@@ -367,9 +367,9 @@ internal sealed class SettingsWindow : MicaWindow
         void Refresh()
         {
             LicenseStatus current = license.Status;
-            // Account mode means an account email with no serial, and a state of Licensed or
+            // Account mode means an account email with no serial, and a state of Active or
             // Expired. A serial always wins, so a machine holding both shows the key panel.
-            bool signedIn = license.AccountEmail is not null && license.Serial is null && current.State is LicenseState.Licensed or LicenseState.Expired;
+            bool signedIn = license.AccountEmail is not null && license.Serial is null && current.State is LicenseState.Active or LicenseState.Expired;
             accountPanel.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
             account.Text = license.AccountEmail is { Length: > 0 } mail ? Strings.Format("acct.signedIn", Lang, mail) : T("acct.signedInNoEmail");
             // The sign-in block hides while signed in and also whenever the current status is Pro,
@@ -380,7 +380,7 @@ internal sealed class SettingsWindow : MicaWindow
             // yyyy-MM-dd form, for example 2031-04-09, whatever the UI language.
             status.Text = current.State switch
             {
-                LicenseState.Licensed => Strings.Format("lic.until", Lang, current.Expires!.Value.LocalDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
+                LicenseState.Active => Strings.Format("lic.until", Lang, current.Expires!.Value.LocalDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
                 LicenseState.Expired => T("lic.expired"),
                 _ => license.CurrentPolicy.FreeUnlimited ? T("lic.allFree") : Strings.Format("lic.taste", Lang, license.TasteLeft, license.FreeActionsPerDay)
             };
@@ -501,7 +501,7 @@ internal sealed class SettingsWindow : MicaWindow
             TextBlock heading = Body(T("lic.pausedTitle"), size: 15);
             System.Windows.Automation.AutomationProperties.SetAutomationId(heading, "card.paused");
             card.Children.Add(heading);
-            card.Children.Add(Body(T("lic.paused"), muted: true));
+            card.Children.Add(Body(T("lic.paused"), secondary: true));
             Button mail = PlainButton("support@toolmaker.example");
             mail.HorizontalAlignment = HorizontalAlignment.Left;
             mail.Margin = new Thickness(0, 8, 0, 0);
@@ -520,12 +520,12 @@ internal sealed class SettingsWindow : MicaWindow
             string? note = app.License.CurrentPolicy.Message(Lang);
             // The policy's own message is used when it has text. Otherwise a generic text names
             // the running version.
-            card.Children.Add(Body(note is { Length: > 0 } text ? text : Strings.Format("min.text", Lang, ActionRunner.Version), muted: true));
+            card.Children.Add(Body(note is { Length: > 0 } text ? text : Strings.Format("min.text", Lang, ActionRunner.Version), secondary: true));
             Button update = AccentButton(T("min.update"));
             update.HorizontalAlignment = HorizontalAlignment.Left;
             update.Margin = new Thickness(0, 8, 0, 0);
             // The update service may be absent, and then the button does nothing.
-            update.Click += async (_, _) => { if (app.Updates is { } updates) await updates.CheckAsync(interactive: true); };
+            update.Click += async (_, _) => { if (app.Updates is { } updates) await updates.CheckAsync(manual: true); };
             card.Children.Add(update);
             panel.Children.Add(Card(card, 16));
         }
@@ -546,15 +546,15 @@ internal sealed class SettingsWindow : MicaWindow
         panel.Children.Add(MarkImage(72));
         panel.Children.Add(Heading("QuameRix", 26));
         string version = typeof(SettingsWindow).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
-        panel.Children.Add(Body(T("version") + " " + version, muted: true, size: 14));
+        panel.Children.Add(Body(T("version") + " " + version, secondary: true, size: 14));
         Button updates = PlainButton(T("upd.check"));
         updates.HorizontalAlignment = HorizontalAlignment.Center;
         updates.Margin = new Thickness(0, 4, 0, 12);
         System.Windows.Automation.AutomationProperties.SetAutomationId(updates, "CheckUpdates");
         // Instance or its update service may be null, and then the click does nothing.
-        updates.Click += async (_, _) => { if (App.Instance?.Updates is { } service) await service.CheckAsync(interactive: true); };
+        updates.Click += async (_, _) => { if (App.Instance?.Updates is { } service) await service.CheckAsync(manual: true); };
         panel.Children.Add(updates);
-        panel.Children.Add(Card(Body(T("privacy"), muted: true)));
+        panel.Children.Add(Card(Body(T("privacy"), secondary: true)));
 
         StackPanel telemetry = new();
         ToggleButton share = Toggle(T("telemetry"), draft.ShareUsage);
@@ -562,7 +562,7 @@ internal sealed class SettingsWindow : MicaWindow
         // Like every toggle here, this changes only the draft. Nothing is saved until Commit.
         share.Click += (_, _) => draft.ShareUsage = share.IsChecked == true;
         telemetry.Children.Add(share);
-        telemetry.Children.Add(Body(T("telemetry.note"), muted: true, size: 12.5));
+        telemetry.Children.Add(Body(T("telemetry.note"), secondary: true, size: 12.5));
         panel.Children.Add(Card(telemetry));
         return panel;
     }

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Interop;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;

@@ -94,7 +94,7 @@ internal sealed class UpdateService : IDisposable
             ResultToast.ShowMessage(Lang, outcome switch
             {
                 Updater.Outcome.UpToDate => Strings.Format("upd.latest", Lang, ActionRunner.Version),
-                Updater.Outcome.Staged when Pending is not null => Strings.Format("upd.ready", Lang, Pending.Version),
+                Updater.Outcome.Ready when Pending is not null => Strings.Format("upd.ready", Lang, Pending.Version),
                 _ => Strings.Get("upd.later", Lang),
             });
     }

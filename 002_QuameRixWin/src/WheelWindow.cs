@@ -176,7 +176,7 @@ internal sealed partial class WheelWindow : Window
 	{
 		// A click on the wheel must not activate it. Answering MA_NOACTIVATE keeps focus, and any
 		// drag, with the window below.
-		if (msg == Native.WM_MOUSEACTIVATE) { handled = true; return Native.MA_NOACTIVATE; }
+		if (msg == Native.WmMouseActivate) { handled = true; return Native.MaNoActivate; }
 		return IntPtr.Zero;
 	}
 
@@ -204,7 +204,7 @@ internal sealed partial class WheelWindow : Window
 	{
 		scale = Native.ScaleAt(point);
 		var rect = PhysicalRect(point, dipSize);
-		backdrop = GlassBackdrop.Capture(rect, padding: 30 * scale);
+		backdrop = GlassBackdrop.Capture(rect, blurPhysical: 30 * scale);
 	}
 
 	private Int32Rect PhysicalRect(Native.Point point, double dipSize)
@@ -226,8 +226,8 @@ internal sealed partial class WheelWindow : Window
 		// screen edge.
 		physical = clamp ? PhysicalRect(point, size) : new Int32Rect(point.X - s / 2, point.Y - s / 2, s, s);
 		Width = Height = size;
-		Native.SetWindowPos(new WindowInteropHelper(this).Handle, Native.HWND_TOPMOST,
-			physical.X, physical.Y, physical.Width, physical.Height, Native.SWP_NOACTIVATE | Native.SWP_SHOWWINDOW);
+		Native.SetWindowPos(new WindowInteropHelper(this).Handle, Native.HwndTopmost,
+			physical.X, physical.Y, physical.Width, physical.Height, Native.SwpNoActivate | Native.SwpShowWindow);
 		// An unclamped move puts the core over new pixels, so its glass and tint are sampled
 		// again.
 		if (!clamp) core!.Repaint();
@@ -254,7 +254,7 @@ internal sealed partial class WheelWindow : Window
 		// sampled. Recapture around the new position rather than smearing whatever margin was left.
 		if (!backdrop.Covers(new Int32Rect((int)physicalRect.X, (int)physicalRect.Y, (int)physicalRect.Width, (int)physicalRect.Height)))
 		{
-			var recapture = GlassBackdrop.Capture(physical, padding: 30 * scale);
+			var recapture = GlassBackdrop.Capture(physical, blurPhysical: 30 * scale);
 			if (recapture is not null) backdrop = recapture;
 		}
 
@@ -362,7 +362,7 @@ internal sealed partial class WheelWindow : Window
 		var live = liveMode?.Invoke();
 		// A null live mode means the drag is no longer valid, and Escape cancels it. In both cases
 		// the selection clears and nothing is accepted.
-		if (delivered || !live.HasValue || Native.Down(Native.VK_ESCAPE)) { Select(-1); return; }
+		if (delivered || !live.HasValue || Native.Down(Native.VkEscape)) { Select(-1); return; }
 
 		if (payload is null)
 		{
@@ -545,7 +545,7 @@ internal sealed partial class WheelWindow : Window
 			{
 				Width = size, Height = size,
 				RenderTransformOrigin = new Point(0.5, 0.5),
-				Effect = GlassPalette.Shadow(28, offset: 10, opacity: 0.28),
+				Effect = GlassPalette.Shadow(28, depth: 10, opacity: 0.28),
 				ToolTip = label,
 			};
 			AutomationProperties.SetAutomationId(Root, "petal." + action.Id);
@@ -611,7 +611,7 @@ internal sealed partial class WheelWindow : Window
 			glass = new Border
 			{
 				Width = glassSize, Height = glassSize, CornerRadius = new CornerRadius(glassSize / 2),
-				Effect = GlassPalette.Shadow(32, offset: 10, opacity: 0.30),
+				Effect = GlassPalette.Shadow(32, depth: 10, opacity: 0.30),
 			};
 			coreTint = new Border
 			{
