@@ -198,6 +198,25 @@ public sealed class SettingsStore
         // Validating before anything touches disk means an invalid object throws here and the
         // existing file stays as it was.
         settings.Validate();
+        Write(path, settings);
+    }
+
+    /// <summary>Reads a json file back: null when it is missing or cannot be read. The recent list and the usage and crash files load this way.</summary>
+    internal static T? Read<T>(string path) where T : class
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<T>(File.ReadAllText(path));
+        }
+        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Writes a value out as json, atomically, through a temporary file. The recent list and the usage and crash files save this way too.</summary>
+    internal static void Write<T>(string path, T value)
+    {
         // GetFullPath makes a bare file name resolve to a real directory, so GetDirectoryName does
         // not return an empty string to CreateDirectory.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
@@ -206,7 +225,7 @@ public sealed class SettingsStore
         var staged = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            File.WriteAllText(staged, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(staged, JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true }));
             // The replacement happens in one move, so a reader sees either the old file or the
             // complete new one, never a half-written file.
             File.Move(staged, path, overwrite: true);
