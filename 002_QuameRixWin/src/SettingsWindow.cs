@@ -23,6 +23,57 @@ internal sealed class SettingsWindow : MicaWindow
         Padding = new Thickness(24, 20, 24, 8)
     };
 
+    /// <summary>Opens on <paramref name="section"/> ("pro" from the tray and the gate) when it names one, otherwise on
+    /// General. Every page edits a copy of the settings, so Cancel leaves them as they were.</summary>
+    public SettingsWindow(UserSettings settings, Action<UserSettings> save, string? section)
+        : base(settings.Language, Strings.Get("settings", settings.Language), 860, 640)
+    {
+        // A JSON round trip copies the collections too, so nothing the pages change reaches the
+        // live settings before Commit.
+        draft = System.Text.Json.JsonSerializer.Deserialize<UserSettings>(System.Text.Json.JsonSerializer.Serialize(settings))!;
+        this.save = save;
+
+        // Each built-in page is titled by its "section." key and each extension by its own title.
+        // A page is built afresh from the draft each time it is chosen.
+        void Add(string id, string title, Func<UIElement> build)
+        {
+            sections[id] = build;
+            nav.Items.Add(new ListBoxItem { Content = title, Tag = id, Foreground = Look.Foreground, Padding = new Thickness(10, 9, 10, 9), Margin = new Thickness(0, 0, 0, 2) });
+        }
+        Add("general", T("section.general"), General);
+        Add("shortcuts", T("section.shortcuts"), Shortcuts);
+        Add("petals", T("section.petals"), Petals);
+        Add("downloads", T("section.downloads"), DownloadsSection);
+        Add("pro", T("section.pro"), ProSection);
+        Add("about", T("section.about"), About);
+        foreach (var (title, build) in Extensions) Add(title, T(title), () => build(this, draft));
+        nav.SelectionChanged += (_, _) =>
+        {
+            if (nav.SelectedItem is ListBoxItem { Tag: string id }) page.Content = Scroll(sections[id]());
+        };
+
+        Button ok = AccentButton(T("save"));
+        ok.Click += (_, _) => Commit();
+        Button cancel = PlainButton(T("cancel"));
+        cancel.Click += (_, _) => Close();
+        StackPanel buttons = Row(ok, cancel);
+        buttons.HorizontalAlignment = HorizontalAlignment.Right;
+        buttons.Margin = new Thickness(24, 8, 24, 16);
+
+        DockPanel root = new();
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        root.Children.Add(buttons);
+        nav.Margin = new Thickness(12, 20, 0, 12);
+        DockPanel.SetDock(nav, Dock.Left);
+        root.Children.Add(nav);
+        root.Children.Add(page);
+        Content = root;
+
+        // An unknown or missing section opens the first page. Selecting fires SelectionChanged,
+        // which builds it.
+        nav.SelectedItem = nav.Items.Cast<ListBoxItem>().FirstOrDefault(item => (string)item.Tag == section) ?? nav.Items[0];
+    }
+
     /// <summary>Settings that cannot be saved say so rather than close silently.</summary>
     private void Commit()
     {
