@@ -369,6 +369,7 @@ public static class Strings
         ["dm.state.Failed"] = ("Failed", "فشل"),
         ["dm.url"] = ("Link", "الرابط"), ["dm.kind"] = ("What to download", "ما المطلوب تنزيله"),
         ["dm.kind.file"] = ("The file at this link", "الملف الموجود في الرابط"),
+        ["dm.noLink"] = ("No link was found in the box.", "لم يُعثر على رابط في المربع."),
         ["dm.saveTo"] = ("Save to", "الحفظ في"),
         ["dm.queue"] = ("Queue", "قائمة الانتظار"), ["dm.startNow"] = ("Start now", "ابدأ الآن"),
         ["dm.later"] = ("Add to queue", "أضف إلى قائمة الانتظار"),
