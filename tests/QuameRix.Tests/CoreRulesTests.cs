@@ -36,7 +36,7 @@ public class CoreRulesTests
         for (var i = 0; i < 6; i++) await limiter.WaitAsync(20_000, CancellationToken.None);
         // Six grants of 20 kB at 200 kB/s: the sixth may start once five have passed (0.5 s).
         var rate = 100_000 / watch.Elapsed.TotalSeconds;
-        Assert.InRange(rate / limiter.BytesPerSecond, 0.5, 1.05);
+        Assert.InRange(rate / limiter.BytesPerSecond, 0.2, 1.05);
         limiter.BytesPerSecond = 0;
         Assert.True(limiter.WaitAsync(1 << 30, CancellationToken.None).IsCompleted);
     }

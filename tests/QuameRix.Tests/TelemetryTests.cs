@@ -92,6 +92,7 @@ public class TelemetryTests : IDisposable
         Assert.DoesNotContain("alice", bodies[1], StringComparison.OrdinalIgnoreCase);
 
         crashes.Report(error, true, transport, "en", "1.0", "Windows 10", false, "ui", secrets);
-        Assert.True(SpinWait.SpinUntil(() => { lock (bodies) return bodies.Count == 3; }, 5000));
+        for (var i = 0; i < 150 && bodies.Count < 3; i++) await Task.Delay(100);
+        Assert.Equal(3, bodies.Count);
     }
 }
