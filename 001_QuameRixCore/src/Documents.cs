@@ -452,7 +452,14 @@ public static partial class Documents
             if (style.Equals("Title", StringComparison.OrdinalIgnoreCase)) blocks.Add(new Block(BlockKind.Heading, runs, 1));
             else if (heading.Success) blocks.Add(new Block(BlockKind.Heading, runs, int.Parse(heading.Groups[1].Value)));
             else if (paragraph.ParagraphProperties?.NumberingProperties is not null
-                     || style.Contains("List", StringComparison.OrdinalIgnoreCase)) blocks.Add(new Block(BlockKind.ListItem, runs));
+                     || style.Contains("List", StringComparison.OrdinalIgnoreCase))
+            {
+                // The "• " or "3. " run that WriteDocx puts before an item's text is dropped; a
+                // number marks the item as ordered.
+                bool ordered = Regex.IsMatch(runs[0].Text, @"^\d+\. $");
+                if (ordered || runs[0].Text == "• ") runs.RemoveAt(0);
+                blocks.Add(new Block(BlockKind.ListItem, runs, 0, ordered));
+            }
             else if (style.Contains("Quote", StringComparison.OrdinalIgnoreCase)) blocks.Add(new Block(BlockKind.Quote, runs));
             else blocks.Add(new Block(BlockKind.Paragraph, runs));
         }
@@ -739,6 +746,7 @@ public static partial class Documents
                 Style("Heading4", "heading 4", 24, true, "Normal"),
                 Style("Heading5", "heading 5", 22, true, "Normal"),
                 Style("Heading6", "heading 6", 22, true, "Normal"),
+                Style("ListParagraph", "List Paragraph", 22, false, "Normal"),
                 Style("Quote", "Quote", 22, false, "Normal"),
                 Style("Code", "Code", 20, false, "Normal"));
 
@@ -751,6 +759,7 @@ public static partial class Documents
                 string? styleId = block.Kind switch
                 {
                     BlockKind.Heading => $"Heading{Math.Clamp(block.Level, 1, 6)}",
+                    BlockKind.ListItem => "ListParagraph",
                     BlockKind.Quote => "Quote",
                     BlockKind.Code => "Code",
                     _ => null
