@@ -91,7 +91,7 @@ public class TelemetryTests : IDisposable
         Assert.Contains("tool:pdf.merge", bodies[1]);
         Assert.DoesNotContain("alice", bodies[1], StringComparison.OrdinalIgnoreCase);
 
-        crashes.Report(error, true, transport, "en", "1.0", "Windows 10", false, "ui", secrets);
+        new CrashReports(path, new Uri(root, "crash")).Report(error, true, transport, "en", "1.0", "Windows 10", false, "ui", secrets);
         for (var i = 0; i < 150 && bodies.Count < 3; i++) await Task.Delay(100);
         Assert.Equal(3, bodies.Count);
     }
