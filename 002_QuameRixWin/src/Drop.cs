@@ -107,12 +107,20 @@ internal sealed class WicImageCodec : IPlatformImageCodec
         var encoder = await BitmapEncoder.CreateAsync(encoders[format], stream, props);
         encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)source.Width, (uint)source.Height, 96, 96, source.Bytes);
         await encoder.FlushAsync();
-        // The encoded data is read back from position zero in one load of the stream's full size.
+        output.Write(await ReadAllAsync(stream));
+    }
+
+    /// <summary>
+    /// A WinRT stream's content, read back from position zero in one load of the stream's full
+    /// size. The PDF rasterizer and the media frames read their rendered images with it too.
+    /// </summary>
+    internal static async Task<byte[]> ReadAllAsync(IRandomAccessStream stream)
+    {
         using var reader = new DataReader(stream.GetInputStreamAt(0));
         await reader.LoadAsync((uint)stream.Size);
         var bytes = new byte[stream.Size];
         reader.ReadBytes(bytes);
-        output.Write(bytes);
+        return bytes;
     }
 
     public SkiaSharp.SKBitmap Decode(string path) => DecodeAsync(path).GetAwaiter().GetResult();

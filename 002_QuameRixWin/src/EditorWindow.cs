@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using QuameRix.Core;
 using Brush = System.Windows.Media.Brush;
@@ -38,6 +39,63 @@ internal sealed class EditorWindow : MicaWindow
     private readonly ComboBox _redactStyle = new();
 
     public Dictionary<string, string> Values { get; } = [];
+
+    /// <summary>
+    /// The hint, the kind's toolbar, the picture under its drawing overlay, and done/cancel. With
+    /// several files the done button says the marks apply to all of them.
+    /// </summary>
+    public EditorWindow(string language, EditorKind kind, string imagePath, int fileCount)
+        : base(language, Strings.Get("tool." + kind.ToString().ToLowerInvariant(), language), 960, 720)
+    {
+        _kind = kind;
+        // Loaded as FileProcessor loads it, upright by its EXIF orientation, so the normalized
+        // coordinates land on the pixels the action changes.
+        using (var upright = Imaging.Load(imagePath))
+        using (var bgra = upright.Copy(SkiaSharp.SKColorType.Bgra8888))
+        {
+            var source = BitmapSource.Create(bgra.Width, bgra.Height, 96, 96, PixelFormats.Pbgra32, null,
+                bgra.GetPixels(), bgra.RowBytes * bgra.Height, bgra.RowBytes);
+            source.Freeze();
+            _picture = new Image { Source = source, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        }
+        // A transparent background lets the overlay take the mouse everywhere over the picture;
+        // OnPictureSizeChanged gives it the picture's size.
+        _overlay = new Canvas { Background = Brushes.Transparent, ClipToBounds = true, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        _overlay.MouseLeftButtonDown += Down;
+        _overlay.MouseMove += Move;
+        _overlay.MouseLeftButtonUp += Up;
+        _picture.SizeChanged += OnPictureSizeChanged;
+        KeyDown += OnKeyDown;
+        _textInput.MinWidth = 160;
+
+        // Kept left to right in an Arabic window, so the picture is not mirrored and x runs from
+        // its left edge.
+        var surface = new Grid { FlowDirection = FlowDirection.LeftToRight };
+        surface.Children.Add(_picture);
+        surface.Children.Add(_overlay);
+
+        var hint = Body(T("editor." + kind.ToString().ToLowerInvariant() + ".hint"), secondary: true);
+        var toolbar = new WrapPanel { Margin = new Thickness(0, 8, 0, 12) };
+        BuildToolbar(toolbar);
+
+        var done = AccentButton(fileCount > 1 ? Strings.Format("editor.applyAll", language, fileCount) : T("apply"));
+        done.Click += OnDoneClick;
+        var cancel = PlainButton(T("cancel"));
+        cancel.IsCancel = true;
+        var buttons = Row(done, cancel);
+        buttons.Margin = new Thickness(0, 12, 0, 0);
+
+        // The picture fills what the hint, the toolbar and the buttons leave.
+        var panel = new DockPanel { Margin = new Thickness(24, 20, 24, 20) };
+        DockPanel.SetDock(hint, Dock.Top);
+        DockPanel.SetDock(toolbar, Dock.Top);
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        panel.Children.Add(hint);
+        panel.Children.Add(toolbar);
+        panel.Children.Add(buttons);
+        panel.Children.Add(surface);
+        Content = panel;
+    }
 
     private void BuildToolbar(Panel bar)
     {

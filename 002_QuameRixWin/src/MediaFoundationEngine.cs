@@ -131,11 +131,7 @@ internal sealed class MediaFoundationEngine : IMediaEngine
                 ImageStream thumb = await composition.GetThumbnailAsync(time, width, height, VideoFramePrecision.NearestFrame);
                 using (thumb)
                 {
-                    using var reader = new DataReader(thumb.GetInputStreamAt(0));
-                    await reader.LoadAsync((uint)thumb.Size);
-                    var bytes = new byte[thumb.Size];
-                    reader.ReadBytes(bytes);
-                    SKBitmap? bitmap = SKBitmap.Decode(bytes);
+                    SKBitmap? bitmap = SKBitmap.Decode(await WicImageCodec.ReadAllAsync(thumb));
                     // Images that fail to decode are skipped, so the result can hold fewer frames
                     // than sample times.
                     if (bitmap != null) frames.Add(bitmap);
