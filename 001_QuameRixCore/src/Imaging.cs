@@ -392,7 +392,8 @@ public static class Imaging
         const float r = 0.22322999f;
         const float g = 0.75096f;
         const float b = 0.07581f;
-        const float offset = -6.374994f;
+        // Skia reads the offset column in 0..1 units, not 0..255.
+        const float offset = -0.025f;
         using var filter = SKColorFilter.CreateColorMatrix(
         [
             r, g, b, 0, offset, r, g, b, 0, offset,
