@@ -239,4 +239,65 @@ public class ImageJobTests
         Assert.Equal(Red, image.GetPixel(0, 0));
         await Refused("nothing-to-do", "watermark", input, ("text", "  "));
     }
+
+    [Fact]
+    public async Task Metadata_goes_while_pixels_and_pages_stay()
+    {
+        using var dir = new TempDir();
+        var secret = "SecretCam"u8.ToArray();
+        byte[] Be(int v) { var b = new byte[4]; BinaryPrimitives.WriteInt32BigEndian(b, v); return b; }
+        byte[] Le(int v) { var b = new byte[4]; BinaryPrimitives.WriteInt32LittleEndian(b, v); return b; }
+        uint Crc(byte[] data)
+        {
+            var c = ~0u;
+            foreach (var x in data)
+            {
+                c ^= x;
+                for (var k = 0; k < 8; k++) c = c >> 1 ^ (0xEDB88320u & 0u - (c & 1));
+            }
+            return ~c;
+        }
+        void Insert(string path, int at, byte[] chunk) { var b = File.ReadAllBytes(path).ToList(); b.InsertRange(at, chunk); File.WriteAllBytes(path, [.. b]); }
+        // jpg: an EXIF APP1 after SOI; png: a tEXt chunk after IHDR.
+        var jpg = Inputs.Image(dir.File("a.jpg"));
+        byte[] exif = [.. "Exif\0\0II*\0"u8, 8, 0, 0, 0, 0, 0, 0, 0, 0, 0, .. secret];
+        Insert(jpg, 2, [0xFF, 0xE1, 0, (byte)(exif.Length + 2), .. exif]);
+        var png = Inputs.Image(dir.File("b.png"));
+        byte[] text = [.. "tEXtComment\0"u8, .. secret];
+        Insert(png, 33, [.. Be(text.Length - 4), .. text, .. Be((int)Crc(text))]);
+        // webp: the extended form, a VP8X header announcing EXIF, then the image and an EXIF chunk.
+        var webp = Inputs.Image(dir.File("c.webp"));
+        var plain = File.ReadAllBytes(webp);
+        byte[] body = [.. "WEBPVP8X"u8, 10, 0, 0, 0, 8, 0, 0, 0, 39, 0, 0, 29, 0, 0, .. plain[12..], .. "EXIF"u8, .. Le(secret.Length), .. secret, 0];
+        File.WriteAllBytes(webp, [.. "RIFF"u8, .. Le(body.Length), .. body]);
+        var pdf = Inputs.Pdf(dir.File("d.pdf"), 2, "SecretCam");
+        string[] inputs = [jpg, png, webp, pdf];
+        Assert.All(inputs, input => Assert.Contains("SecretCam", Encoding.Latin1.GetString(File.ReadAllBytes(input))));
+
+        var result = await Run("metadata", inputs);
+        Assert.Equal("tool.stripMetadata.done", result.NoteKey);
+        Assert.All(result.Outputs, output => Assert.DoesNotContain("SecretCam", Encoding.Latin1.GetString(File.ReadAllBytes(output))));
+        for (var i = 0; i < 3; i++)
+        {
+            using var before = SKBitmap.Decode(inputs[i]);
+            using var after = SKBitmap.Decode(result.Outputs[i]);
+            Assert.Equal(before.Pixels, after.Pixels);
+        }
+        using var document = PdfReader.Open(result.Outputs[3], PdfDocumentOpenMode.Import);
+        Assert.Equal((2, ""), (document.PageCount, document.Info.Title));
+    }
+
+    [Fact]
+    public async Task Gif_plays_every_image_with_its_delay_and_loops()
+    {
+        using var dir = new TempDir();
+        string[] inputs = [Inputs.Image(dir.File("a.png")), Inputs.Image(dir.File("b.jpg")), Inputs.Image(dir.File("c.png"), 60, 20)];
+        var output = Assert.Single((await Run("gif", inputs, ("delay", "0.2"))).Outputs);
+        Assert.Equal(dir.File("a (animated).gif"), output);
+        using var codec = SKCodec.Create(output);
+        Assert.Equal((3, -1), (codec.FrameCount, codec.RepetitionCount));
+        Assert.All(codec.FrameInfo, frame => Assert.Equal(200, frame.Duration));
+        // The screen holds the widest and the tallest image.
+        Assert.Equal(new SKSizeI(60, 30), codec.Info.Size);
+    }
 }
