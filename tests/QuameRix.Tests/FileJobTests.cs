@@ -1,8 +1,5 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using SkiaSharp;
 
 namespace QuameRix.Tests;
 
@@ -10,20 +7,6 @@ public class FileJobTests
 {
     static Task<ActionResult> Run(string id, string[] inputs, Dictionary<string, string>? options = null) =>
         new FileProcessor().RunAsync(id, inputs, new OutputNaming(), options);
-
-    /// <summary>A PDF with one blank page per width (in points), so pages can be told apart.</summary>
-    static string WriteSizedPdf(string path, params int[] widths)
-    {
-        using var document = new PdfDocument();
-        foreach (var width in widths)
-        {
-            var page = document.AddPage();
-            page.Width = XUnit.FromPoint(width);
-            page.Height = XUnit.FromPoint(100);
-        }
-        document.Save(path);
-        return path;
-    }
 
     /// <summary>The page widths of a PDF in points, as PdfPig reads them.</summary>
     static int[] PageWidths(string path)
@@ -39,34 +22,28 @@ public class FileJobTests
     public async Task Merge_joins_pdfs_and_an_image_in_order()
     {
         using var dir = new TempDir();
-        using (var bitmap = new SKBitmap(40, 20))
-        using (var stream = File.Create(dir.File("photo.png")))
-        {
-            bitmap.Erase(SKColors.Teal);
-            bitmap.Encode(stream, SKEncodedImageFormat.Png, 100);
-        }
-        string[] inputs = [dir.File("photo.png"), WriteSizedPdf(dir.File("first.pdf"), 200), WriteSizedPdf(dir.File("second.pdf"), 300, 400)];
+        string[] inputs = [Inputs.Pdf(dir.File("first.pdf"), 2), Inputs.Image(dir.File("photo.png"), 40, 20), Inputs.Pdf(dir.File("second.pdf"), 1)];
         var output = Assert.Single((await Run("merge", inputs)).Outputs);
         // Named after the first PDF; the 40 px wide image becomes a 30 pt page.
         Assert.Equal("first (merged).pdf", Path.GetFileName(output));
-        Assert.Equal([30, 200, 300, 400], PageWidths(output));
+        Assert.Equal([100, 110, 30, 100], PageWidths(output));
     }
 
     [Fact]
     public async Task Split_by_each_page_and_by_ranges_and_refuses_bad_ranges()
     {
         using var dir = new TempDir();
-        var pdf = WriteSizedPdf(dir.File("book.pdf"), 100, 200, 300);
+        var pdf = Inputs.Pdf(dir.File("book.pdf"), 3);
         var each = Assert.Single((await Run("split", [pdf])).Outputs);
         Assert.Equal("book (split)", Path.GetFileName(each));
         Assert.Equal(["book-p1.pdf", "book-p2.pdf", "book-p3.pdf"], Names(each));
-        Assert.Equal([300], PageWidths(Path.Combine(each, "book-p3.pdf")));
+        Assert.Equal([120], PageWidths(Path.Combine(each, "book-p3.pdf")));
 
         var ranges = Assert.Single((await Run("split", [pdf], new() { ["mode"] = "ranges", ["ranges"] = "1-2, 3-" })).Outputs);
         Assert.Equal("book (split) 2", Path.GetFileName(ranges));
         Assert.Equal(["book-p1-2.pdf", "book-p3.pdf"], Names(ranges));
-        Assert.Equal([100, 200], PageWidths(Path.Combine(ranges, "book-p1-2.pdf")));
-        Assert.Equal([300], PageWidths(Path.Combine(ranges, "book-p3.pdf")));
+        Assert.Equal([100, 110], PageWidths(Path.Combine(ranges, "book-p1-2.pdf")));
+        Assert.Equal([120], PageWidths(Path.Combine(ranges, "book-p3.pdf")));
 
         var refused = await Assert.ThrowsAsync<ActionException>(() => Run("split", [pdf], new() { ["mode"] = "ranges", ["ranges"] = "pages, 9-12" }));
         Assert.Equal("nothing-to-do", refused.Key);
