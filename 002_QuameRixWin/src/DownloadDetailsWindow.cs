@@ -23,9 +23,9 @@ internal sealed class DownloadDetailsWindow : MicaWindow
         }
         Btn("dm.pause", () => center.Manager.Pause(job));
         Btn("dm.resume", () => { center.Manager.Resume(job); center.Pump(); });
-        Btn("dm.copyUrl", () => Clipboard.SetText(job.Url));
+        Btn("dm.copyLink", () => Clipboard.SetText(job.Url));
         // A finished job is revealed by its final path. Any other job opens its folder.
-        Btn("dm.location", () => ResultToast.Reveal(job.State == JobState.Completed ? job.FinalPath : job.Folder, Lang));
+        Btn("dm.folder", () => ResultToast.Reveal(job.State == JobState.Completed ? job.FinalPath : job.Folder, Lang));
         var segments = new StackPanel(); DockPanel.SetDock(info, Dock.Top); DockPanel.SetDock(buttons, Dock.Bottom);
         root.Children.Add(buttons); root.Children.Add(info); root.Children.Add(new ScrollViewer { Content = segments });
         Content = root;

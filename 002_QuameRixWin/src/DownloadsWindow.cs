@@ -85,8 +85,8 @@ internal sealed class DownloadsWindow : MicaWindow
             return b;
         }
         Btn("\uE710", "dm.add", () => new AddDownloadWindow(app, center, AddDownloadWindow.Mode.Single).ShowDialog(), "dm.add");
-        Btn("\uE8FD", "dm.add.batch", () => new AddDownloadWindow(app, center, AddDownloadWindow.Mode.Batch).ShowDialog(), "dm.add.batch");
-        Btn("\uE90B", "dm.add.playlist", () => new AddDownloadWindow(app, center, AddDownloadWindow.Mode.Playlist).ShowDialog(), "dm.add.playlist");
+        Btn("\uE8FD", "dm.batch", () => new AddDownloadWindow(app, center, AddDownloadWindow.Mode.Batch).ShowDialog(), "dm.add.batch");
+        Btn("\uE90B", "dm.playlist", () => new AddDownloadWindow(app, center, AddDownloadWindow.Mode.Playlist).ShowDialog(), "dm.add.playlist");
         // Resume marks the selected jobs, then Pump is called so the center can start them; Pause
         // below only needs a redraw.
         Btn("\uE1CC", "dm.resume", () =>
@@ -143,7 +143,7 @@ internal sealed class DownloadsWindow : MicaWindow
         };
         (string Label, long Bytes)[] limits =
         [
-            (T("dm.limit.none"), 0L),
+            (T("dm.unlimited"), 0L),
             (T("dm.limit.64k"), 64L * 1024),
             (T("dm.limit.256k"), 256L * 1024),
             (T("dm.limit.1m"), 1L << 20),
@@ -180,9 +180,9 @@ internal sealed class DownloadsWindow : MicaWindow
         };
         (string Tag, string Label)[] filters =
         [
-            ("all", T("dm.filter.all")),
-            ("unfinished", T("dm.filter.unfinished")),
-            ("finished", T("dm.filter.finished")),
+            ("all", T("dm.all")),
+            ("unfinished", T("dm.unfinished")),
+            ("finished", T("dm.finished")),
             .. Enum.GetValues<Category>().Select(c => ("cat." + c, T("dm.cat." + c))),
         ];
         foreach (var f in filters)
@@ -241,7 +241,7 @@ internal sealed class DownloadsWindow : MicaWindow
         view.Columns.Add(Column("dm.col.speed", nameof(JobRow.Speed), 110));
         view.Columns.Add(Column("dm.col.eta", nameof(JobRow.Eta), 100));
         view.Columns.Add(Column("dm.col.added", nameof(JobRow.Added), 140));
-        view.Columns.Add(Column("dm.col.folder", nameof(JobRow.Folder), 220));
+        view.Columns.Add(Column("dm.saveTo", nameof(JobRow.Folder), 220));
         list.MouseDoubleClick += (_, _) =>
         {
             if (list.SelectedItem is JobRow row)

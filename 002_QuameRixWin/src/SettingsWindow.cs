@@ -553,10 +553,10 @@ internal sealed class SettingsWindow : MicaWindow
             System.Windows.Automation.AutomationProperties.SetAutomationId(heading, "card.paused");
             card.Children.Add(heading);
             card.Children.Add(Body(T("lic.paused"), secondary: true));
-            Button mail = PlainButton("support@toolmaker.example");
+            Button mail = PlainButton(LicenseConfig.SupportEmail);
             mail.HorizontalAlignment = HorizontalAlignment.Left;
             mail.Margin = new Thickness(0, 8, 0, 0);
-            mail.Click += (_, _) => OpenMail("support@toolmaker.example");
+            mail.Click += (_, _) => OpenMail(LicenseConfig.SupportEmail);
             card.Children.Add(mail);
             panel.Children.Add(Card(card, 16));
         }
