@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media.Animation;
 using QuameRix.Core;
 using WinMedia = System.Windows.Media;
 using WinPoint = System.Windows.Point;
@@ -321,6 +322,25 @@ internal sealed partial class OrbPanel : Window
             link.Focus();
         };
         return panel;
+    }
+
+    /// <summary>
+    /// Zooms the panel back toward the orb's edge and fades it, then closes it. Every way out calls
+    /// this, often twice in a row (a button closes the panel, then the focus leaving it does), so it
+    /// runs once. With motion off the panel simply closes.
+    /// </summary>
+    public void CloseAnimated()
+    {
+        if (closing) return;
+        closing = true;
+        if (!plan.Animate) { Close(); return; }
+        DoubleAnimation To(double value) => new(value, TimeSpan.FromMilliseconds(Motion.HoverMilliseconds)) { EasingFunction = new SpringEase() };
+        zoom.BeginAnimation(WinMedia.ScaleTransform.ScaleXProperty, To(Motion.BloomStartScale));
+        zoom.BeginAnimation(WinMedia.ScaleTransform.ScaleYProperty, To(Motion.BloomStartScale));
+        // The fade alone carries the close, so it happens once rather than once per axis.
+        var fade = To(0);
+        fade.Completed += (_, _) => Close();
+        root.BeginAnimation(OpacityProperty, fade);
     }
 
     private TextBlock Label(string text, double top = 0) => new()

@@ -4,6 +4,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using QuameRix.Core;
@@ -195,6 +196,46 @@ internal sealed partial class ResultToast : Window
         // Clears current only if it still points here, so a toast closed by Present cannot wipe
         // out the toast that replaced it.
         Closed += (_, _) => { timer.Stop(); if (current == this) current = null; };
+    }
+
+    /// <summary>
+    /// Places the toast in the bottom-right corner of the work area on the monitor under the cursor,
+    /// shows it without taking focus, slides it up into view and starts the countdown.
+    /// </summary>
+    private void Open()
+    {
+        Native.GetCursorPos(out var cursor);
+        scale = Native.ScaleAt(cursor);
+        var area = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(cursor.X, cursor.Y)).WorkingArea;
+        // Shown off screen first, so the height that fits the text is known before it is placed.
+        Show();
+        var width = (int)Math.Ceiling(ActualWidth * scale);
+        var height = (int)Math.Ceiling(ActualHeight * scale);
+        // The card's own margin keeps it off the corner, so the window sits flush in it.
+        physical = new Int32Rect(area.Right - width, area.Bottom - height, width, height);
+        Native.SetWindowPos(new WindowInteropHelper(this).Handle, Native.HwndTopmost, physical.X, physical.Y, 0, 0,
+            Native.SwpNoSize | Native.SwpNoActivate | Native.SwpShowWindow);
+        // The card rises from just below the window's bottom edge, which clips it until it is in.
+        if (plan.Animate)
+            slide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(ActualHeight, 0,
+                TimeSpan.FromMilliseconds(Motion.BloomMilliseconds)) { EasingFunction = new SpringEase() });
+        timer.Start();
+    }
+
+    /// <summary>
+    /// Stops the countdown, slides the card back down and closes. It lets go of current at once,
+    /// so a toast that arrives during the slide does not close this one a second time.
+    /// </summary>
+    private void Dismiss()
+    {
+        timer.Stop();
+        if (current == this) current = null;
+        // A toast that Present already closed has nothing left to slide.
+        if (!IsVisible) return;
+        if (!plan.Animate) { Close(); return; }
+        var away = new DoubleAnimation(ActualHeight, TimeSpan.FromMilliseconds(Motion.HoverMilliseconds)) { EasingFunction = new SpringEase() };
+        away.Completed += (_, _) => Close();
+        slide.BeginAnimation(TranslateTransform.YProperty, away);
     }
 
     private static Button LinkButton(string text, FontFamily font, double size, Color color)

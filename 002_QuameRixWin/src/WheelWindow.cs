@@ -484,6 +484,45 @@ internal sealed partial class WheelWindow : Window
 		timer.Start();
 	}
 
+	/// <summary>Puts the wheel away: folds what is left of the petals and the core, and closes.
+	/// A wheel put away before anything was delivered was cancelled, and says so.</summary>
+	public void Dismiss()
+	{
+		if (closing) return;
+		closing = true;
+		// Nothing more may be picked, clicked or dropped while the wheel folds.
+		IsHitTestVisible = false;
+		if (!delivered)
+		{
+			foreach (var visual in visuals) visual.FoldAway(chosen: false, delayMs: 0);
+			CancelRequested?.Invoke();
+		}
+		if (core is not null) Tween(plan, core.Root, OpacityProperty, 0, FoldMilliseconds);
+		if (!plan.Animate) { Close(); return; }
+		var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(FoldMilliseconds) };
+		timer.Tick += (_, _) => { timer.Stop(); Close(); };
+		timer.Start();
+	}
+
+	/// <summary>A fold takes half a bloom: going away should read as decided, not linger.</summary>
+	private const int FoldMilliseconds = Motion.BloomMilliseconds / 2;
+
+	/// <summary>Moves one value to <paramref name="to"/> on the spring over <paramref name="ms"/>,
+	/// after <paramref name="delayMs"/>. A <paramref name="from"/> is also taken as the value at
+	/// rest, so a delayed start shows it until the motion begins. With motion off the value is
+	/// simply set.</summary>
+	private static void Tween<T>(MotionPlan plan, T target, DependencyProperty property, double to, int ms, int delayMs = 0, double? from = null)
+		where T : DependencyObject, IAnimatable
+	{
+		if (!plan.Animate) { target.BeginAnimation(property, null); target.SetValue(property, to); return; }
+		if (from is { } start) target.SetValue(property, start);
+		target.BeginAnimation(property, new DoubleAnimation
+		{
+			From = from, To = to, Duration = TimeSpan.FromMilliseconds(ms),
+			BeginTime = TimeSpan.FromMilliseconds(delayMs), EasingFunction = new SpringEase(),
+		});
+	}
+
 	/// <summary>Owns one petal end-to-end. The hit target and the art are the same object, so the
 	/// shape you see is the shape that takes the click.</summary>
 	private sealed partial class PetalVisual
@@ -560,6 +599,45 @@ internal sealed partial class WheelWindow : Window
 			AutomationProperties.SetName(Root, label);
 			Canvas.SetLeft(Root, x0);
 			Canvas.SetTop(Root, y0);
+		}
+
+		/// <summary>Grows the petal out of the core: from the core's centre, at half size, turned
+		/// back and clear, to its own place, after <paramref name="delayMs"/>.</summary>
+		public void Bloom(int delayMs)
+		{
+			Tween(plan, Root, OpacityProperty, 1, Motion.BloomMilliseconds, delayMs, from: 0);
+			Tween(plan, scaleT, ScaleTransform.ScaleXProperty, 1, Motion.BloomMilliseconds, delayMs, from: Motion.BloomStartScale);
+			Tween(plan, scaleT, ScaleTransform.ScaleYProperty, 1, Motion.BloomMilliseconds, delayMs, from: Motion.BloomStartScale);
+			Tween(plan, rotate, RotateTransform.AngleProperty, 0, Motion.BloomMilliseconds, delayMs, from: Motion.BloomStartRotation);
+			Tween(plan, translate, TranslateTransform.XProperty, 0, Motion.BloomMilliseconds, delayMs, from: -slot.X);
+			Tween(plan, translate, TranslateTransform.YProperty, 0, Motion.BloomMilliseconds, delayMs, from: -slot.Y);
+		}
+
+		/// <summary>The hovered petal swells a little and takes the selection colour; let go, it
+		/// returns to its size and the tint measured behind it.</summary>
+		public void SetSelected(bool on)
+		{
+			var size = on ? Motion.HoverScale : 1;
+			Tween(plan, scaleT, ScaleTransform.ScaleXProperty, size, Motion.HoverMilliseconds);
+			Tween(plan, scaleT, ScaleTransform.ScaleYProperty, size, Motion.HoverMilliseconds);
+			var color = on ? Color.FromArgb(Motion.SelectedAlpha, GlassPalette.Selected.R, GlassPalette.Selected.G, GlassPalette.Selected.B) : baseTint;
+			tint.BeginAnimation(SolidColorBrush.ColorProperty, plan.Animate ? new ColorAnimation(color, TimeSpan.FromMilliseconds(Motion.HoverMilliseconds)) : null);
+			tint.Color = color;
+		}
+
+		/// <summary>Folds the petal away after <paramref name="delayMs"/>: the chosen one is drawn
+		/// into the core, the others shrink, turn back and fade where they stand.</summary>
+		public void FoldAway(bool chosen, int delayMs)
+		{
+			Tween(plan, Root, OpacityProperty, 0, FoldMilliseconds, delayMs);
+			Tween(plan, scaleT, ScaleTransform.ScaleXProperty, Motion.BloomStartScale, FoldMilliseconds, delayMs);
+			Tween(plan, scaleT, ScaleTransform.ScaleYProperty, Motion.BloomStartScale, FoldMilliseconds, delayMs);
+			if (chosen)
+			{
+				Tween(plan, translate, TranslateTransform.XProperty, -slot.X, FoldMilliseconds, delayMs);
+				Tween(plan, translate, TranslateTransform.YProperty, -slot.Y, FoldMilliseconds, delayMs);
+			}
+			else Tween(plan, rotate, RotateTransform.AngleProperty, Motion.BloomStartRotation, FoldMilliseconds, delayMs);
 		}
 	}
 
@@ -690,6 +768,32 @@ internal sealed partial class WheelWindow : Window
 			title.Text = success ? "\uF295" : "\uF3F2";
 			title.FontSize = 30;
 			subtitle.Text = message;
+		}
+
+		/// <summary>The ring around the lens breathes while the wheel waits for a choice. Battery
+		/// saver, like motion off, keeps it still; <see cref="Stop"/> ends it.</summary>
+		public void StartPulse()
+		{
+			if (!plan.Pulse) return;
+			pulse.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 0.8, TimeSpan.FromMilliseconds(Motion.PulseMilliseconds / 2))
+			{
+				AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SpringEase(),
+			});
+		}
+
+		/// <summary>Shows the ring. A fraction fills that share of it from the top; null is
+		/// indeterminate, a quarter arc that spins (and stands still with motion off).</summary>
+		public void SetProgress(double? fraction)
+		{
+			// Dash lengths count in stroke widths, so one full turn of the ring's centre line is
+			// its circumference over the thickness.
+			var turn = Math.PI * (ring.Width - ring.StrokeThickness) / ring.StrokeThickness;
+			ring.Visibility = Visibility.Visible;
+			ring.StrokeDashArray = new DoubleCollection { turn * (fraction ?? 0.25), turn };
+			if (fraction is not null) spin.BeginAnimation(RotateTransform.AngleProperty, null);
+			// A spin already running carries on, so repeated indeterminate reports do not restart it.
+			else if (plan.Animate && !spin.HasAnimatedProperties)
+				spin.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(-90, 270, TimeSpan.FromSeconds(1)) { RepeatBehavior = RepeatBehavior.Forever });
 		}
 	}
 }
