@@ -68,7 +68,7 @@ public static partial class Links
         // swallow the full stop or closing bracket.
         var raw = m.Success
             ? m.Value.TrimEnd('.', ',', ')', ']', '}', '!', '?', ';', ':', '،')
-            : !s.Contains(' ') && !s.Contains('\n') && Bare().IsMatch(s) ? "https://" + s : null;
+            : !s.Contains(' ') && !s.Contains('\n') && SignalPatterns.UrlCandidate().IsMatch(s) ? "https://" + s : null;
 
         var clean = Clean(raw);
         return clean is null ? null : Tidy(clean);
@@ -102,7 +102,7 @@ public static partial class Links
             return link;
 
         // A parameter whose value is over 256 characters is dropped along with the tracking keys.
-        var kept = Query(uri.Query).Where(p => !Tracking().IsMatch(p.Key) && p.Value.Length <= 256).ToList();
+        var kept = Query(uri.Query).Where(p => !SignalPatterns.TrackingParamKey().IsMatch(p.Key) && p.Value.Length <= 256).ToList();
         // A fragment over 200 characters is discarded entirely rather than cut short.
         var fragment = uri.Fragment.Length <= 200 ? uri.Fragment : "";
 
