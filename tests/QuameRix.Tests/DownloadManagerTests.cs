@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 
 namespace QuameRix.Tests;
@@ -105,31 +104,17 @@ public class DownloadManagerTests
     /// </summary>
     sealed class Server : IDisposable
     {
-        readonly HttpListener listener = new();
+        readonly HttpListener listener;
         public readonly string Root;
         public readonly ConcurrentBag<(long From, long To)> Asked = [];
         public string? Agent;
 
         public Server(byte[] body, bool ranges)
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Root = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
-            free.Stop();
-            listener.Prefixes.Add(Root);
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var context = await listener.GetContextAsync();
-                        _ = Task.Run(() => Answer(context, body, ranges));
-                    }
-                    catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { return; }
-                }
-            });
+            // Each request is answered on its own task, so the slices download side by side.
+            Uri root;
+            (listener, root) = Loopback.Serve(context => { _ = Task.Run(() => Answer(context, body, ranges)); return Task.CompletedTask; });
+            Root = root.ToString();
         }
 
         async Task Answer(HttpListenerContext context, byte[] body, bool ranges)

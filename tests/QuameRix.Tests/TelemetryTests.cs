@@ -1,11 +1,10 @@
 using System.Net;
-using System.Net.Sockets;
 
 namespace QuameRix.Tests;
 
 public class TelemetryTests : IDisposable
 {
-    private readonly HttpListener listener = new();
+    private readonly HttpListener listener;
     private readonly List<string> bodies = [];
     private readonly HttpClient http = new();
     private readonly string dir = Directory.CreateTempSubdirectory().FullName;
@@ -15,21 +14,12 @@ public class TelemetryTests : IDisposable
     /// <summary>A loopback listener that keeps each posted body and answers with <see cref="status" />.</summary>
     public TelemetryTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        root = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-        probe.Stop();
-        listener.Prefixes.Add(root.ToString());
-        listener.Start();
-        _ = Task.Run(async () =>
+        (listener, root) = Loopback.Serve(context =>
         {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                lock (bodies) bodies.Add(new StreamReader(context.Request.InputStream).ReadToEnd());
-                context.Response.StatusCode = status;
-                context.Response.Close();
-            }
+            lock (bodies) bodies.Add(new StreamReader(context.Request.InputStream).ReadToEnd());
+            context.Response.StatusCode = status;
+            context.Response.Close();
+            return Task.CompletedTask;
         });
     }
 

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 
 namespace QuameRix.Tests;
 
@@ -33,5 +34,31 @@ sealed class TempDir : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(Path, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>An HttpListener on a free 127.0.0.1 port that hands each request to answer in turn; closing it stops the loop.</summary>
+static class Loopback
+{
+    public static (HttpListener Listener, Uri Root) Serve(Func<HttpListenerContext, Task> answer)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var root = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(root.ToString());
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
+                await answer(context);
+            }
+        });
+        return (listener, root);
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -17,33 +16,20 @@ public class UpdaterTests
     /// port, and serves the installer; returns the outcome and the paths asked for.</summary>
     static async Task<(Updater.Outcome Outcome, List<string> Asked)> Check(string folder, string current, string offered)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var api = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-        probe.Stop();
         var offer = JsonSerializer.Serialize(new { update = new { version = offered, url = "setup.exe", size = Installer.Length,
             sha256 = Convert.ToHexStringLower(SHA256.HashData(Installer)), sig = Unsigned } });
         var asked = new List<string>();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(api.ToString());
-        listener.Start();
-        var serving = Task.Run(async () =>
+        var (listener, api) = Loopback.Serve(async context =>
         {
-            while (true)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
-                lock (asked) asked.Add(context.Request.Url!.PathAndQuery);
-                var body = context.Request.Url.AbsolutePath == "/setup.exe" ? Installer : Encoding.UTF8.GetBytes(offer);
-                context.Response.ContentLength64 = body.Length;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
+            lock (asked) asked.Add(context.Request.Url!.PathAndQuery);
+            var body = context.Request.Url.AbsolutePath == "/setup.exe" ? Installer : Encoding.UTF8.GetBytes(offer);
+            context.Response.ContentLength64 = body.Length;
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
         });
+        using var _ = listener;
         using var http = new HttpClient(new HttpClientHandler { UseProxy = false });
         var outcome = await new Updater(http, folder, ProductKey, api, current, allowLoopbackHttp: true).CheckAsync(7, "ar");
-        listener.Close();
-        await serving;
         return (outcome, asked);
     }
 
