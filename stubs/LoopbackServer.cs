@@ -113,7 +113,7 @@ public sealed class LoopbackServer : IDisposable
                     ["entries"] = new JsonArray([.. Directory.GetFiles(local).Order(StringComparer.Ordinal)
                         .Select(f => new JsonObject
                         {
-                            ["url"] = new Uri(uri, Uri.EscapeDataString(Path.GetFileName(f))).ToString(),
+                            ["url"] = new Uri(new Uri(uri.AbsoluteUri.TrimEnd('/') + "/"), Uri.EscapeDataString(Path.GetFileName(f))).ToString(),
                             ["title"] = Path.GetFileNameWithoutExtension(f),
                         })]),
                 }

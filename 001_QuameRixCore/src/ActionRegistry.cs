@@ -51,7 +51,7 @@ public static class ActionRegistry
                     C("long:1024", "tool.resize.1024"), C("long:512", "tool.resize.512"), C("custom", "tool.resize.custom"),
                 }), new OptionField("custom", "tool.resize.customLong", OptionKind.Number, "1600", Min: 16, Max: 16000, VisibleWhen: ("size", "custom")) }),
             new("crop", WheelMode.Tools, "tool.crop", "\uF331", Images, 30, Editor: EditorKind.Crop),
-            new("rotate", WheelMode.Tools, "tool.rotate", "\uF186", ImagesOrPdfs, 40, new[]
+            new("rotate", WheelMode.Tools, "tool.rotate", "\uF186", f => Images(f) || Pdfs(f), 40, new[]
             {
                 new OptionField("turn", "tool.rotate.how", OptionKind.Choice, "cw", new[]
                 {
@@ -143,9 +143,9 @@ public static class ActionRegistry
             new("zip", WheelMode.Tools, "zip", "\uF436", f => f.Count > 0, 960),
             new("unzip", WheelMode.Tools, "unzip", "\uF42F", f => FormatMatrix.All(f, FileKind.Zip), 970),
             // Share ring
-            new("share", WheelMode.Share, "share", "\uF6B0", f => f.Count > 0, 10, CloseOnRun: true),
-            new("nearby", WheelMode.Share, "nearby", "\uF5EB", f => f.Count > 0, 20, CloseOnRun: true),
-            new("copy-path", WheelMode.Share, "copy-path", "\uF4E5", f => f.Count > 0, 30, CloseOnRun: true),
+            new("share", WheelMode.Share, "share", "\uF6B0", f => f.Count > 0, 10, AppHandled: true),
+            new("nearby", WheelMode.Share, "nearby", "\uF5EB", f => f.Count > 0, 20, AppHandled: true),
+            new("copy-path", WheelMode.Share, "copy-path", "\uF4E5", f => f.Count > 0, 30, AppHandled: true),
             new("quick-compress", WheelMode.Share, "tool.compress", "\uF166", ImagesOrPdfs, 50),
             new("quick-compress-video", WheelMode.Share, "tool.compress", "\uF166",
                 f => FormatMatrix.All(f, FileKind.Video), 50),

@@ -188,7 +188,10 @@ public static partial class Links
             name = fallback + Path.GetExtension(name);
 
         // NTFS stops at 255 units and Win32 at 260 for the whole path, so the stem gives way
-        // and the extension — which tells a person what the file is — keeps priority.
-        return name.Length > 150 ? name[..(150 - Path.GetExtension(name).Length)] + Path.GetExtension(name) : name;
+        // and the extension — which tells a person what the file is — keeps priority, unless the
+        // "extension" is itself most of a long title (an early dot, as in "Ep. 5 ...").
+        var extension = Path.GetExtension(name);
+        if (extension.Length >= 150) extension = "";
+        return name.Length > 150 ? name[..(150 - extension.Length)] + extension : name;
     }
 }

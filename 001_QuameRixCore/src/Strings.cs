@@ -337,6 +337,7 @@ public static class Strings
         ["dm.err.http"] = ("The server refused the download. Try again later.", "رفض الخادم التنزيل. حاول مرة أخرى لاحقًا."),
         ["dm.err.changed"] = ("The file changed on the server. Start the download again.", "تغيّر الملف على الخادم. ابدأ التنزيل من جديد."),
         ["dm.err.incomplete"] = ("The download stopped before the end. Resume it.", "توقف التنزيل قبل اكتماله. استأنفه."),
+        ["dm.err.norange"] = ("The server would not resume the download part way. Start it again.", "رفض الخادم استئناف التنزيل من منتصفه. ابدأه من جديد."),
         ["dm.title"] = ("Downloads", "التنزيلات"),
         ["dm.subtitle"] = ("Links you download, with their queues and progress.", "الروابط التي تنزّلها، مع قوائمها وتقدّمها."),
         ["dm.all"] = ("All downloads", "كل التنزيلات"),

@@ -24,8 +24,7 @@ public sealed record ToolAction(
     int Order = 100,
     IReadOnlyList<OptionField>? Fields = null,
     EditorKind Editor = EditorKind.None,
-    bool AppHandled = false,
-    bool CloseOnRun = false)
+    bool AppHandled = false)
 {
     public bool NeedsInput => (Fields is { Count: > 0 }) || Editor != EditorKind.None;
 

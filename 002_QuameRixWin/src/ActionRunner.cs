@@ -76,7 +76,7 @@ internal sealed class ActionRunner : IDisposable
 
         using var cts = new CancellationTokenSource();
         running = cts;
-        if (action.CloseOnRun)
+        if (action.AppHandled)
         {
             wheel?.Dismiss();
             wheel = null;

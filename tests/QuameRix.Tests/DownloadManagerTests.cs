@@ -58,6 +58,19 @@ public class DownloadManagerTests
     }
 
     [Fact]
+    public async Task ServerThatIgnoresALaterSliceRangeFailsWithItsMessage()
+    {
+        using var dir = new TempDir();
+        using var server = new Server(Body(), ranges: true, onlyFromStart: true);
+        using var manager = Manager(dir);
+        var job = manager.Add(server.Root + "data.bin", dir.Path, false);
+        await manager.RunAsync(job).WaitAsync(Timeout);
+
+        Assert.Equal((JobState.Failed, "dm.err.norange"), (job.State, job.Error));
+        Assert.True(Strings.Has(job.Error));
+    }
+
+    [Fact]
     public async Task PausedDownloadSurvivesAReloadAndResumesWhereItStopped()
     {
         using var dir = new TempDir();
@@ -100,7 +113,7 @@ public class DownloadManagerTests
     /// <summary>
     /// Serves one body on a loopback HttpListener, at every path but /missing.bin. With ranges
     /// it answers 206 and records each range asked for; without, it sends the whole body
-    /// chunked, with no length.
+    /// chunked, with no length; onlyFromStart ignores a range that starts past byte 0.
     /// </summary>
     sealed class Server : IDisposable
     {
@@ -109,11 +122,11 @@ public class DownloadManagerTests
         public readonly ConcurrentBag<(long From, long To)> Asked = [];
         public string? Agent;
 
-        public Server(byte[] body, bool ranges)
+        public Server(byte[] body, bool ranges, bool onlyFromStart = false)
         {
             // Each request is answered on its own task, so the slices download side by side.
             Uri root;
-            (listener, root) = Loopback.Serve(context => { _ = Task.Run(() => Answer(context, body, ranges)); return Task.CompletedTask; });
+            (listener, root) = Loopback.Serve(context => { _ = Task.Run(() => Answer(context, body, ranges && !(onlyFromStart && StartsPastZero(context)))); return Task.CompletedTask; });
             Root = root.ToString();
         }
 
@@ -149,6 +162,9 @@ public class DownloadManagerTests
                 response.Abort();
             }
         }
+
+        static bool StartsPastZero(HttpListenerContext context) =>
+            Regex.Match(context.Request.Headers["Range"] ?? "", @"bytes=(\d+)-").Groups[1].Value is { Length: > 0 } from && long.Parse(from) > 0;
 
         public void Dispose() => listener.Close();
     }

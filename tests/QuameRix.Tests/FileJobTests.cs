@@ -51,6 +51,16 @@ public class FileJobTests
     }
 
     [Fact]
+    public async Task Share_ring_actions_are_left_to_the_windows_host()
+    {
+        using var dir = new TempDir();
+        var photo = Inputs.Image(dir.File("photo.png"));
+        foreach (var id in new[] { "share", "nearby", "copy-path" })
+            await Assert.ThrowsAsync<PlatformNotSupportedException>(() => Run(id, [photo]));
+        Assert.Equal([photo], Directory.GetFiles(dir.Path));
+    }
+
+    [Fact]
     public async Task Checksum_writes_sha256sum_lines()
     {
         using var dir = new TempDir();

@@ -24,13 +24,13 @@ public class ImageJobTests
         Assert.Equal(before, Directory.GetFiles(Path.GetDirectoryName(input)!));
     }
 
-    static void Near(SKColor expected, SKColor actual, int tolerance = 40) =>
+    internal static void Near(SKColor expected, SKColor actual, int tolerance = 40) =>
         Assert.True(Math.Abs(expected.Red - actual.Red) <= tolerance && Math.Abs(expected.Green - actual.Green) <= tolerance
             && Math.Abs(expected.Blue - actual.Blue) <= tolerance && Math.Abs(expected.Alpha - actual.Alpha) <= tolerance,
             $"expected {expected}, got {actual}");
 
     /// <summary>The colour at the middle of each quarter, read top-left, top-right, bottom-left, bottom-right.</summary>
-    static SKColor[] Quarters(SKBitmap b) =>
+    internal static SKColor[] Quarters(SKBitmap b) =>
         [b.GetPixel(b.Width / 4, b.Height / 4), b.GetPixel(b.Width * 3 / 4, b.Height / 4),
          b.GetPixel(b.Width / 4, b.Height * 3 / 4), b.GetPixel(b.Width * 3 / 4, b.Height * 3 / 4)];
 

@@ -4,7 +4,7 @@ using SkiaSharp;
 
 namespace QuameRix.Tests;
 
-/// <summary>Platform.Media is a static, so the media tests run alone, after the others.</summary>
+/// <summary>Platform.Media and Platform.ImageCodec are statics, so the tests that set them run alone, after the others.</summary>
 [CollectionDefinition("media", DisableParallelization = true)]
 public sealed class MediaCollection;
 

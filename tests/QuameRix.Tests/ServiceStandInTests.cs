@@ -64,7 +64,7 @@ public sealed class ServiceStandInTests : IDisposable
     {
         using var client = new DownloadClient("1.0", "en", api: server.Root);
 
-        var (title, entries) = await client.ListAsync(Link("playlist/"), default);
+        var (title, entries) = await client.ListAsync(Link("playlist"), default);
 
         Assert.Equal("playlist", title);
         Assert.Equal([(Link("playlist/one.mp4"), "one"), (Link("playlist/two.mp4"), "two")], entries);

@@ -98,6 +98,7 @@ public class SettingsAndLinksTests
             ("../../../startup/x.exe", "x.exe"), (@"..\..\evil.bat", "evil.bat"), ("con.txt", "download.txt"),
             ("a<b>:c?.mp4", "a_b__c_.mp4"), ("video. . ", "video"), (null, "download"),
             (new string('a', 300) + ".mp4", new string('a', 146) + ".mp4"),
+            ("Ep. 5 " + new string('b', 154), "Ep. 5 " + new string('b', 144)),
         };
         Assert.All(cases, c => Assert.Equal(c.Name, Links.SafeFileName(c.Suggested)));
     }

@@ -40,7 +40,7 @@ public class WheelTests
     [InlineData("many images", WheelMode.Tools, "compress resize crop rotate cutout ocr copy-text metadata annotate redact background mono watermark gif rename checksum zip")]
     [InlineData("pdf", WheelMode.Tools, "compress rotate ocr copy-text metadata split checksum zip")]
     [InlineData("mixed", WheelMode.Convert, "")]
-    [InlineData("mixed", WheelMode.Tools, "compress rotate ocr copy-text metadata merge rename checksum zip")]
+    [InlineData("mixed", WheelMode.Tools, "compress ocr copy-text metadata merge rename checksum zip")]
     [InlineData("doc", WheelMode.Convert, "convert.pdf convert.txt convert.html convert.md convert.rtf")]
     [InlineData("video", WheelMode.Tools, "video-compress trim extract-audio video-gif checksum zip")]
     [InlineData("video", WheelMode.Share, "share nearby copy-path quick-compress-video")]
