@@ -204,9 +204,6 @@ internal sealed class DownloadsWindow : MicaWindow
                 Fill();
             }
         };
-        // Selecting the first item fires SelectionChanged, which sets the "all" filter and fills
-        // the list.
-        nav.SelectedIndex = 0;
         Grid.SetColumn(nav, 0);
         body.Children.Add(nav);
 
@@ -266,6 +263,9 @@ internal sealed class DownloadsWindow : MicaWindow
         Grid.SetColumn(list, 1);
         body.Children.Add(list);
         root.Children.Add(body);
+        // Selecting the first item fires SelectionChanged, which sets the "all" filter and fills
+        // the list.
+        nav.SelectedIndex = 0;
 
         AllowDrop = true;
         Drop += (_, e) =>
