@@ -97,7 +97,7 @@ public static partial class Documents
             .Select(p => new Block(BlockKind.Paragraph, new[] { new TextRun(p) }))
             .ToArray();
 
-    [GeneratedRegex("^(#{1,6})\\s+(.*?)\\s*#*\\s*$")] private static partial Regex MdHeading();
+    [GeneratedRegex("^(#{1,6})\\s+(.*?)(\\s+#+)?\\s*$")] private static partial Regex MdHeading();
     [GeneratedRegex(@"^\s*([-*+]|\d+[.)])\s+(.*)$")] private static partial Regex MdList();
     /// <summary>
     /// Alternatives are tried left to right, so ** is tried before * and __ before _. Otherwise
@@ -185,8 +185,7 @@ public static partial class Documents
                 if (child is not IElement el)
                 {
                     // Bare text directly inside a container element becomes its own paragraph.
-                    // Text inside inline wrappers (span, a) at block level is only picked up
-                    // through Walk when its parent is one of these containers.
+                    // Inline wrappers (span, a, b…) at block level are read as paragraphs below.
                     if (child.NodeType == AngleSharp.Dom.NodeType.Text && child.TextContent.Trim().Length > 0
                         && node is IElement p && p.LocalName is "body" or "div" or "section" or "article" or "main")
                         blocks.Add(new Block(BlockKind.Paragraph, new[] { new TextRun(Collapse(child.TextContent)) }));
@@ -200,17 +199,19 @@ public static partial class Documents
                         // "h3"[1] - '0' gives level 3.
                         blocks.Add(new Block(BlockKind.Heading, Runs(el), el.LocalName[1] - '0'));
                         break;
-                    case "p":
+                    case "p" or "a" or "span" or "b" or "strong" or "i" or "em":
                         var paragraph = Runs(el);
                         if (string.Concat(paragraph.Select(x => x.Text)).Trim().Length > 0)
                             blocks.Add(new Block(BlockKind.Paragraph, paragraph));
                         break;
                     case "li":
                         blocks.Add(new Block(BlockKind.ListItem, Runs(el), 0, ordered));
+                        // Runs skips a nested ul/ol, so its items follow the parent li's own.
+                        foreach (var list in el.Children.Where(c => c.LocalName is "ul" or "ol")) Walk(list, list.LocalName == "ol");
                         break;
                     case "ol" or "ul":
                         // A nested list resets ordered to its own type. Its items are emitted
-                        // flat, because Runs skips nested ul/ol inside the parent li.
+                        // flat, right after the parent li.
                         Walk(el, el.LocalName == "ol");
                         break;
                     case "blockquote":
@@ -343,7 +344,7 @@ public static partial class Documents
                     // \* marks an optional destination. The whole group is ignored, and the skip
                     // flag is restored when its closing brace pops the stack.
                     if (next == '*') { skip = true; i++; break; }
-                    if (next == '~') { if (!skip) text.Append('\u00A0'); i++; break; }
+                    if (next == '~') { if (!skip) { FlushBytes(); text.Append('\u00A0'); } i++; break; }
 
                     // A control word is letters, an optional signed number and one optional space
                     // delimiter that belongs to the word. The slice holds at most 39 characters,
@@ -423,9 +424,9 @@ public static partial class Documents
         foreach (var paragraph in body.Descendants<Paragraph>())
         {
             var runs = new List<TextRun>();
-            // Runs directly under the paragraph come first and hyperlink runs are appended after
-            // them, so a link in mid-sentence moves to the end of the paragraph.
-            foreach (var run in paragraph.Elements<Run>().Concat(paragraph.Elements<Hyperlink>().SelectMany(h => h.Elements<Run>())))
+            // Runs directly under the paragraph and those inside its hyperlinks are read in
+            // document order, so a link in mid-sentence stays in place.
+            foreach (var run in paragraph.Descendants<Run>().Where(r => r.Parent == paragraph || r.Parent is Hyperlink h && h.Parent == paragraph))
             {
                 var rp = run.RunProperties;
                 // A <w:b/> with no val means on. An explicit val="false"/"0" means off.
@@ -504,6 +505,10 @@ public static partial class Documents
                         break;
                     case XElement el when el.Name == text + "tab":
                         runs.Add(new TextRun("\t", bold, italic));
+                        break;
+                    // A paragraph nested in this one (a note's body, a text box) is read by the
+                    // loop below, so it is not inlined here as well.
+                    case XElement el when el.Name == text + "p" || el.Name == text + "h":
                         break;
                     case XElement el when el.Name == text + "s":
                         // <text:s c="n"/> stands for n spaces. Without c it is one space.
@@ -867,7 +872,7 @@ public static partial class Documents
                     // The page break check comes before drawing, so a line is never cut at the
                     // bottom. Line height is 1.45 × the font size.
                     if (y + lh > bottom) NewPage();
-                    float w = Imaging.MeasureText(rendered, size, bold);
+                    float w = Imaging.MeasureText(rendered, size, bold || block.Runs.All(r => r.Bold && r.Text.Trim().Length > 0));
                     // RTL lines are right-aligned by measuring the width and subtracting it from
                     // the right margin, and the indent is mirrored too.
                     float x = block.RightToLeft ? width - margin - indent - w : margin + indent;
@@ -888,12 +893,13 @@ public static partial class Documents
     {
         // Blank lines still produce one empty line so that their vertical space is kept.
         if (text.Trim().Length == 0) { yield return ""; yield break; }
-        string current = "";
-        foreach (var word in text.Split(' '))
+        // Leading spaces (a code line's indent) start the first line and are kept.
+        string current = text[..(text.Length - text.TrimStart(' ').Length)];
+        foreach (var word in text.TrimStart(' ').Split(' '))
         {
-            string candidate = current.Length == 0 ? word : current + " " + word;
+            string candidate = current.Trim().Length == 0 ? current + word : current + " " + word;
             // A word that does not fit starts a new line, unless the line is empty.
-            if (current.Length > 0 && Imaging.MeasureText(candidate, size, bold) > width)
+            if (current.Trim().Length > 0 && Imaging.MeasureText(candidate, size, bold) > width)
             { yield return current; current = word; }
             else current = candidate;
 

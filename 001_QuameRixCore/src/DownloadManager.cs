@@ -122,7 +122,8 @@ public sealed class DownloadManager : IDisposable
 
     public void Remove(DownloadJob job, bool deleteFile)
     {
-        // Cancels any transfer first so the part file is not in use when it is deleted.
+        // Cancels any transfer first; a run that still holds the part file open deletes it
+        // itself once it ends.
         Pause(job);
         lock (gate) Jobs.Remove(job);
         try
@@ -140,9 +141,8 @@ public sealed class DownloadManager : IDisposable
 
     public void Pause(DownloadJob job)
     {
-        CancellationTokenSource? cts;
-        lock (gate) running.TryGetValue(job.Id, out cts);
-        cts?.Cancel();
+        // Cancelled under the lock, so a run that is just finishing cannot dispose it first.
+        lock (gate) if (running.TryGetValue(job.Id, out var cts)) cts.Cancel();
         if (job.State is JobState.Running or JobState.Queued)
         {
             job.State = JobState.Paused;
@@ -191,8 +191,11 @@ public sealed class DownloadManager : IDisposable
 
     public async Task RunAsync(DownloadJob job)
     {
-        // TryAdd keeps the token source of a run that Pump already reserved.
-        lock (gate) running.TryAdd(job.Id, new CancellationTokenSource());
+        bool fresh;
+        lock (gate) fresh = running.TryAdd(job.Id, new CancellationTokenSource());
+        // A job that Pump (or another call) already runs is not started a second time; this call
+        // waits for that run to end instead.
+        if (!fresh) { while (IsRunning(job)) await Task.Delay(50); return; }
         await RunJobAsync(job, Queues.FirstOrDefault(q => q.Name == job.Queue) ?? Queues[0]);
     }
 
@@ -224,11 +227,14 @@ public sealed class DownloadManager : IDisposable
         }
         finally
         {
+            bool removed;
             lock (gate)
             {
                 running.Remove(job.Id);
                 cts.Dispose();
+                removed = !Jobs.Contains(job);
             }
+            if (removed) try { File.Delete(job.PartPath); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             Save();
             Notify(job);
         }

@@ -50,14 +50,15 @@ public static class MediaFormats
             // Horner-style accumulation: "1:02:03" gives (1×60+2)×60+3 = 3723 seconds.
             seconds = seconds * 60 + v;
         }
-        return TimeSpan.FromSeconds(seconds);
+        // A value past TimeSpan's range, or NaN / infinity from the parse, is no time at all.
+        return seconds < TimeSpan.MaxValue.TotalSeconds ? TimeSpan.FromSeconds(seconds) : null;
     }
 
     /// <summary>
-    /// The hours field is not wrapped at days only in TotalHours; the "h" format shows the hour of
-    /// the day, so 25 hours prints as "1:00:00".
+    /// Hours are counted from TotalHours, so whole days stay in them: 25 hours prints as
+    /// "25:00:00".
     /// </summary>
     public static string FormatTime(TimeSpan t) => t.TotalHours >= 1
-        ? t.ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture)
+        ? ((int)t.TotalHours).ToString(CultureInfo.InvariantCulture) + t.ToString(@"\:mm\:ss", CultureInfo.InvariantCulture)
         : t.ToString(@"m\:ss", CultureInfo.InvariantCulture);
 }

@@ -77,8 +77,8 @@ public static class Metadata
         if (tiff.Length < 8) return 1;
         bool little = tiff[0] is (byte)'I';
         uint directory = U32(tiff[4..], ref little);
-        // Unsigned math avoids overflow when the directory offset is near uint.MaxValue.
-        if (directory + 2u > tiff.Length) return 1;
+        // Long math avoids overflow when the directory offset is near uint.MaxValue.
+        if (directory + 2L > tiff.Length) return 1;
         ushort count = U16(tiff[(int)directory..], ref little);
         for (int index = 0; index < count; index++) {
             int entry = (int)directory + 2 + index * 12;

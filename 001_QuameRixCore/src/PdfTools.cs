@@ -297,9 +297,10 @@ public static class PdfTools
             image.Elements.Remove("/DecodeParms");
             image.Elements["/Width"] = new PdfInteger(bitmap.Width);
             image.Elements["/Height"] = new PdfInteger(bitmap.Height);
-            image.Elements["/ColorSpace"] = new PdfName("/DeviceRGB");
+            // A grey JPEG that was not resized decodes and encodes with one channel.
+            image.Elements["/ColorSpace"] = new PdfName(bitmap.ColorType == SKColorType.Gray8 ? "/DeviceGray" : "/DeviceRGB");
             // Filter, size and colour space are rewritten together because the stream is now a
-            // plain RGB JPEG at the new dimensions.
+            // plain JPEG at the new dimensions.
             image.Elements["/Length"] = new PdfInteger(jpeg.Length);
             return true;
         }

@@ -176,7 +176,8 @@ public static class TiffCodec
      raw[y * stride + x] += raw[y * stride + x - spp];
 
   var map = tags.GetValueOrDefault((ushort)320);   // ColorMap (palette)
-  var bmp = new SKBitmap(new SKImageInfo(w, h, SKColorType.Rgba8888, SKAlphaType.Unpremul));
+  // ExtraSamples 1 is associated (premultiplied) alpha; 2 and the rest are read as unassociated.
+  var bmp = new SKBitmap(new SKImageInfo(w, h, SKColorType.Rgba8888, Tag(338, 2) == 1 ? SKAlphaType.Premul : SKAlphaType.Unpremul));
   var px = bmp.GetPixelSpan();
   for (int i = 0, o = 0; i < w * h; i++, o += 4)
   {

@@ -75,9 +75,10 @@ public static class WheelAudit
         {
             var a = 2 * Math.PI * k / steps;
             // Each sample sits on the corner arc of the quadrant its angle points into; at exact
-            // axis angles Sign gives 0 and the point lands mid-edge.
-            var cx = Math.Sign(Math.Cos(a)) * inner;
-            var cy = Math.Sign(Math.Sin(a)) * inner;
+            // axis angles Sign gives 0 and the point lands mid-edge (rounding drops the 1e-16 that
+            // cos and sin leave there).
+            var cx = Math.Sign(Math.Round(Math.Cos(a), 12)) * inner;
+            var cy = Math.Sign(Math.Round(Math.Sin(a), 12)) * inner;
             yield return (p.X + cx + Math.Cos(a) * r, p.Y + cy + Math.Sin(a) * r);
         }
     }

@@ -1,4 +1,6 @@
 using System.Text.RegularExpressions;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
@@ -94,6 +96,23 @@ public class DocumentJobTests
         var refused = await Assert.ThrowsAsync<ActionException>(() => Run("convert.html", dir.File("blank.md")));
         Assert.Equal("doc-empty", refused.Key);
         Assert.Equal(["blank.md"], Directory.GetFiles(dir.Path).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void Readers_keep_inline_nested_and_linked_text_in_place()
+    {
+        using var dir = new TempDir();
+        File.WriteAllText(dir.File("page.html"), "<body><div><a href=\"/\">Home</a></div><ul><li>outer<ol><li>inner</li></ol></li></ul></body>");
+        Assert.Equal([(BlockKind.Paragraph, "Home", false), (BlockKind.ListItem, "outer", false), (BlockKind.ListItem, "inner", true)],
+            Documents.Read(dir.File("page.html")).Blocks.Select(b => (b.Kind, b.Text, b.Ordered)));
+
+        // A hyperlink in mid-sentence stays where it stands.
+        using (var word = WordprocessingDocument.Create(dir.File("note.docx"), DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            word.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(
+                new Run(new Text("Read ") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }),
+                new Hyperlink(new Run(new Text("this"))),
+                new Run(new Text(" now.") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }))));
+        Assert.Equal("Read this now.", Assert.Single(Documents.Read(dir.File("note.docx")).Blocks).Text);
     }
 
     /// <summary>PDFsharp draws text only through a font resolver on Linux; this one serves

@@ -110,6 +110,24 @@ public class DownloadManagerTests
         Assert.Equal(body.Length - paused + 1, server.Asked.Sum(r => r.To - r.From + 1));
     }
 
+    [Fact]
+    public async Task RunningAJobThatPumpStartedWaitsForThatOneRun()
+    {
+        using var dir = new TempDir();
+        var body = Body();
+        using var server = new Server(body, ranges: true);
+        using var manager = Manager(dir);
+        manager.Limiter.BytesPerSecond = 4 * 1024 * 1024;
+        var job = manager.Add(server.Root + "data.bin", dir.Path, false);
+        manager.Pump();
+        await manager.RunAsync(job).WaitAsync(Timeout);
+
+        Assert.Equal(JobState.Completed, job.State);
+        Assert.Equal(body, File.ReadAllBytes(dir.File("data.bin")));
+        // One probe: RunAsync started no second run beside Pump's.
+        Assert.Single(server.Asked, r => r == (0, 0));
+    }
+
     /// <summary>
     /// Serves one body on a loopback HttpListener, at every path but /missing.bin. With ranges
     /// it answers 206 and records each range asked for; without, it sends the whole body

@@ -98,6 +98,26 @@ public class ImageJobTests
     }
 
     [Fact]
+    public async Task Compress_keeps_a_grey_pdf_image_grey()
+    {
+        using var dir = new TempDir();
+        using var grey = new SKBitmap(new SKImageInfo(300, 200, SKColorType.Gray8));
+        new Random(5).NextBytes(grey.GetPixelSpan());
+        using (var document = new PdfSharp.Pdf.PdfDocument())
+        {
+            using var image = PdfSharp.Drawing.XImage.FromStream(new MemoryStream(grey.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray()));
+            using var graphics = PdfSharp.Drawing.XGraphics.FromPdfPage(document.AddPage());
+            graphics.DrawImage(image, 0, 0, 300, 200);
+            document.Save(dir.File("grey.pdf"));
+        }
+        var output = await RunOne("compress", dir.File("grey.pdf"), ("level", "balanced"));
+        Assert.True(new FileInfo(output).Length < new FileInfo(dir.File("grey.pdf")).Length);
+        using var pdf = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        var stored = pdf.Internals.GetAllObjects().OfType<PdfSharp.Pdf.PdfDictionary>().Single(d => d.Elements.GetName("/Subtype") == "/Image");
+        Assert.Equal("/DeviceGray", stored.Elements.GetName("/ColorSpace"));
+    }
+
+    [Fact]
     public async Task Quick_compress_notes_the_saving_or_no_gain()
     {
         using var dir = new TempDir();

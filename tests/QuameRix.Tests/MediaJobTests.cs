@@ -84,6 +84,8 @@ public sealed class MediaJobTests : IClassFixture<Clips>, IDisposable
     {
         var video = Assert.Single((await Run("trim", "clip.mov", "start=0.5", "end=1.5")).Outputs);
         var audio = Assert.Single((await Run("trim", "tone.wav", "start=1", "end=")).Outputs);
+        // An end past any time span runs to the end as well.
+        Assert.Single((await Run("trim", "tone.wav", "start=1", "end=1e999")).Outputs);
 
         Assert.EndsWith("(trimmed).mp4", video);
         Assert.InRange(double.Parse(Clips.Probe(video).Split('\n')[^2], System.Globalization.CultureInfo.InvariantCulture), 0.9, 1.2);
