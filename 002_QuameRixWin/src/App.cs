@@ -180,9 +180,9 @@ public partial class App : System.Windows.Application
             Visible = true,
         };
         tray.DoubleClick += (_, _) => OpenSettings();
-        // The menu is rebuilt on every right-click so recent entries and licence state are current
-        // when it opens.
-        tray.MouseUp += (_, ev) =>
+        // The menu is rebuilt on every right-button press so recent entries and licence state are
+        // current when the tray opens it on release.
+        tray.MouseDown += (_, ev) =>
         {
             if (ev.Button == System.Windows.Forms.MouseButtons.Right)
             {
@@ -391,7 +391,10 @@ public partial class App : System.Windows.Application
                 : license.TasteLeft > 0 ? Strings.Format("lic.tasteMenu", settings.Language, license.TasteLeft)
                 : L("lic.locked");
             var item = menu.Items.Add(title, null, (_, _) => OpenSettings("pro"));
-            item.Font = new System.Drawing.Font(item.Font, System.Drawing.FontStyle.Bold);
+            var bold = new System.Drawing.Font(item.Font, System.Drawing.FontStyle.Bold);
+            item.Font = bold;
+            // Disposing the menu leaves an item's own font alone, so it goes with the menu here.
+            menu.Disposed += (_, _) => bold.Dispose();
             menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
         }
         menu.Items.Add(L("clipboard"), null, (_, _) => ClipboardToWheel());

@@ -42,10 +42,10 @@ internal static class ClipboardInput
             var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
                 "QuameRix", "Clipboard");
             Directory.CreateDirectory(dir);
-            // The file name is timestamped to the second, so two saves within the same second
-            // write to the same file.
+            // The file name is timestamped to the millisecond, so two saves within the same
+            // second keep their own files.
             var path = Path.Combine(dir,
-                $"Clipboard {DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss", CultureInfo.InvariantCulture)}.png");
+                $"Clipboard {DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss.fff", CultureInfo.InvariantCulture)}.png");
             File.WriteAllBytes(path, png);
             return WheelPayload.ForFiles([path]);
         }

@@ -74,9 +74,9 @@ internal sealed class MediaFoundationEngine : IMediaEngine
             if (trimEnd is { } end)
             {
                 TimeSpan total = await DurationAsync(source, cancellationToken);
-                // trimEnd is the length cut from the end of the clip, not a stop position. With a
-                // 60 s clip and trimEnd of 10 s, the stop time becomes 50 s. If trimEnd is not
-                // shorter than the clip, no stop time is set.
+                // trimEnd is a stop position, while TrimStopTime is the length cut from the end of
+                // the clip. With a 60 s clip and trimEnd of 50 s, 10 s are cut. If trimEnd is not
+                // shorter than the clip, nothing is cut.
                 if (total > end) transcoder.TrimStopTime = total - end;
             }
             PrepareTranscodeResult preparation = await transcoder.PrepareFileTranscodeAsync(input, output, encodingProfile);

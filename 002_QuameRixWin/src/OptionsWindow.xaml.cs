@@ -45,9 +45,10 @@ internal sealed class OptionsWindow : MicaWindow
                         ItemsSource = choices.Select(c => T(c.LabelKey)).ToArray(),
                         MinWidth = 300,
                     };
-                    // An unknown or stale stored value falls back to the first choice, yet Values
-                    // keeps the stored string until the user picks one.
+                    // An unknown or stale stored value falls back to the first choice, which Values
+                    // then holds too, so Start and visibility see the choice that is shown.
                     combo.SelectedIndex = Math.Max(0, choices.ToList().FindIndex(c => c.Value == Values[field.Id]));
+                    if (combo.SelectedIndex >= 0) Values[field.Id] = choices[combo.SelectedIndex].Value;
                     combo.SelectionChanged += (_, _) =>
                     {
                         // SelectedIndex turns -1 when nothing is selected; skipping it keeps the

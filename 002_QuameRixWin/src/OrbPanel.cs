@@ -353,12 +353,13 @@ internal sealed partial class OrbPanel : Window
     {
         var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect = true, CheckFileExists = true };
         // The dialog takes focus and raises Deactivated. The flag keeps that from closing the
-        // panel, and the finally block clears it and calls Activate so the panel holds focus again
-        // once the dialog closes, even if ShowDialog throws.
+        // panel, and the finally block sets it back to whether a link download still runs and
+        // calls Activate so the panel holds focus again once the dialog closes, even if
+        // ShowDialog throws.
         busyRunning = true;                 // the dialog steals focus; don't treat that as a click-away
         // Only an OK result returns the picked names. Cancel or close returns null.
         try { return dialog.ShowDialog(this) == true ? dialog.FileNames : null; }
-        finally { busyRunning = false; Activate(); }
+        finally { busyRunning = busy.Visibility == Visibility.Visible; Activate(); }
     }
 
     private async Task Download(ToolAction action)
