@@ -864,6 +864,8 @@ public static partial class Documents
             float indent = block.Kind is BlockKind.ListItem or BlockKind.Quote ? 18 : 0;
             var color = block.Kind == BlockKind.Quote ? new SKColor(68, 75, 85) : SKColors.Black;
             string line = (block.Kind == BlockKind.ListItem ? Prefix(block, index) : "") + block.Text;
+            // The face a line is drawn in, which its width is measured in too.
+            bool drawnBold = bold || block.Runs.All(r => r.Bold && r.Text.Trim().Length > 0);
 
             foreach (var paragraph in line.Split('\n'))
                 foreach (var rendered in WrapLine(paragraph, width - margin * 2 - indent, size, bold || block.Runs.All(r => r.Bold)))
@@ -872,14 +874,14 @@ public static partial class Documents
                     // The page break check comes before drawing, so a line is never cut at the
                     // bottom. Line height is 1.45 × the font size.
                     if (y + lh > bottom) NewPage();
-                    float w = Imaging.MeasureText(rendered, size, bold || block.Runs.All(r => r.Bold && r.Text.Trim().Length > 0));
+                    float w = Imaging.MeasureText(rendered, size, drawnBold);
                     // RTL lines are right-aligned by measuring the width and subtracting it from
                     // the right margin, and the indent is mirrored too.
                     float x = block.RightToLeft ? width - margin - indent - w : margin + indent;
                     // DrawText takes a baseline, so y + size puts the glyphs below the current
                     // top.
                     Imaging.DrawText(canvas!, rendered, x, y + size,
-                        size, color, bold || block.Runs.All(r => r.Bold && r.Text.Trim().Length > 0));
+                        size, color, drawnBold);
                     y += lh;
                 }
             y += block.Kind == BlockKind.ListItem ? 2 : size * 0.6f;
