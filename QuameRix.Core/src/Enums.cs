@@ -32,7 +32,7 @@ public enum Category
     Images,
 }
 
-public enum CompressionLevel2
+public enum CompressionStrength
 {
     Lossless,
     Balanced,

@@ -150,7 +150,7 @@ public sealed class FileProcessor
                 case "compress":
                 case "quick-compress":
                     return Compress(id == "quick-compress"
-                        ? CompressionLevel2.Balanced
+                        ? CompressionStrength.Balanced
                         : ImageCompressor.Level(Opt("level")));
                 case "metadata":
                     return StripMetadata();
@@ -369,7 +369,7 @@ public sealed class FileProcessor
             }
         }
 
-        private ActionResult Compress(CompressionLevel2 level)
+        private ActionResult Compress(CompressionStrength level)
         {
             long before = 0;
             long after = 0;

@@ -7,11 +7,11 @@ public static class ImageCompressor
     /// <summary>
     /// Any unrecognised value, including null, means Balanced.
     /// </summary>
-    public static CompressionLevel2 Level(string value) => value switch
+    public static CompressionStrength Level(string value) => value switch
     {
-        "strong" => CompressionLevel2.Strong,
-        "lossless" => CompressionLevel2.Lossless,
-        _ => CompressionLevel2.Balanced,
+        "strong" => CompressionStrength.Strong,
+        "lossless" => CompressionStrength.Lossless,
+        _ => CompressionStrength.Balanced,
     };
 
     /// <summary>
@@ -21,30 +21,30 @@ public static class ImageCompressor
     /// re-encode in their own format. Other formats return the source
     /// bytes.
     /// </summary>
-    public static byte[] Compress(string source, CompressionLevel2 level)
+    public static byte[] Compress(string source, CompressionStrength level)
     {
         var original = File.ReadAllBytes(source);
         switch (FormatMatrix.ImageFormat(source))
         {
-            case "jpg" when level == CompressionLevel2.Lossless:
+            case "jpg" when level == CompressionStrength.Lossless:
                 return Metadata.StripJpeg(original, true, true);
             case "jpg":
             {
                 using var bitmap = Imaging.Load(source);
                 // Quality 55 for Strong, 72 for Balanced.
-                return EncodeBytes(bitmap, SKEncodedImageFormat.Jpeg, level == CompressionLevel2.Strong ? 55 : 72);
+                return EncodeBytes(bitmap, SKEncodedImageFormat.Jpeg, level == CompressionStrength.Strong ? 55 : 72);
             }
-            case "webp" when level == CompressionLevel2.Lossless:
+            case "webp" when level == CompressionStrength.Lossless:
                 return Metadata.StripWebp(original);
             case "webp":
             {
                 using var bitmap = Imaging.Load(source);
-                return EncodeBytes(bitmap, SKEncodedImageFormat.Webp, level == CompressionLevel2.Strong ? 60 : 75);
+                return EncodeBytes(bitmap, SKEncodedImageFormat.Webp, level == CompressionStrength.Strong ? 60 : 75);
             }
             case "png":
             {
                 using var bitmap = Imaging.Load(source);
-                if (level == CompressionLevel2.Lossless)
+                if (level == CompressionStrength.Lossless)
                 {
                     var stripped = Metadata.StripPng(original);
                     var max = PngMax(bitmap);
@@ -53,7 +53,7 @@ public static class ImageCompressor
                     return max.Length < stripped.Length ? max : stripped;
                 }
                 // Strong halves the palette to 128 colours.
-                return IndexedPng.Write(bitmap, level == CompressionLevel2.Strong ? 128 : 256);
+                return IndexedPng.Write(bitmap, level == CompressionStrength.Strong ? 128 : 256);
             }
             default:
                 return original;

@@ -148,18 +148,18 @@ public static class PdfTools
     /// الملفّ يبقى قابلاً للفتح دائماً.
     /// </summary>
     /// <returns>عدد الصور التي أعيد ترميزها.</returns>
-    public static int Compress(PdfDocument pdf, CompressionLevel2 level)
+    public static int Compress(PdfDocument pdf, CompressionStrength level)
     {
         pdf.Options.CompressContentStreams = true;
         pdf.Options.NoCompression = false;
         pdf.Options.FlateEncodeMode = PdfFlateEncodeMode.BestCompression;
         // Lossless stops here, but the flate options above still apply to every level.
-        if (level == CompressionLevel2.Lossless)
+        if (level == CompressionStrength.Lossless)
         {
             return 0;
         }
-        var quality = level == CompressionLevel2.Strong ? 55 : 72;
-        var maxEdge = level == CompressionLevel2.Strong ? 1600 : 3000;
+        var quality = level == CompressionStrength.Strong ? 55 : 72;
+        var maxEdge = level == CompressionStrength.Strong ? 1600 : 3000;
         var shrunk = 0;
 
         // Every indirect object is scanned, so image XObjects shared between pages are re-encoded
