@@ -42,16 +42,16 @@ public static class ActionRegistry
         list.AddRange(new ToolAction[]
         {
             // Tools ring
-            new("compress", WheelMode.Tools, "tool.compress", "\uF166", ImagesOrPdfs, 10, new[] { CompressLevel }),
-            new("resize", WheelMode.Tools, "tool.resize", "\uF66D", Images, 20,
+            new("compress", WheelMode.Tools, "tool.compress", Icons.ArrowMinimize, ImagesOrPdfs, 10, new[] { CompressLevel }),
+            new("resize", WheelMode.Tools, "tool.resize", Icons.ResizeImage, Images, 20,
                 new OptionField[] { new("size", "tool.resize.size", OptionKind.Choice, "50%", new[]
                 {
                     C("50%", "tool.resize.half"), C("25%", "tool.resize.quarter"), C("75%", "tool.resize.threeQuarters"),
                     C("long:3840", "tool.resize.3840"), C("long:2048", "tool.resize.2048"), C("long:1280", "tool.resize.1280"),
                     C("long:1024", "tool.resize.1024"), C("long:512", "tool.resize.512"), C("custom", "tool.resize.custom"),
                 }), new OptionField("custom", "tool.resize.customLong", OptionKind.Number, "1600", Min: 16, Max: 16000, VisibleWhen: ("size", "custom")) }),
-            new("crop", WheelMode.Tools, "tool.crop", "\uF331", Images, 30, Editor: EditorKind.Crop),
-            new("rotate", WheelMode.Tools, "tool.rotate", "\uF186", f => Images(f) || Pdfs(f), 40, new[]
+            new("crop", WheelMode.Tools, "tool.crop", Icons.Crop, Images, 30, Editor: EditorKind.Crop),
+            new("rotate", WheelMode.Tools, "tool.rotate", Icons.ArrowRotateClockwise, f => Images(f) || Pdfs(f), 40, new[]
             {
                 new OptionField("turn", "tool.rotate.how", OptionKind.Choice, "cw", new[]
                 {
@@ -59,15 +59,15 @@ public static class ActionRegistry
                     C("flipH", "tool.rotate.flipH"), C("flipV", "tool.rotate.flipV"),
                 }),
             }),
-            new("cutout", WheelMode.Tools, "tool.removeBackground", "\uEE38", Images, 45),
-            new("ocr", WheelMode.Tools, "tool.ocr", "\uEA66", ImagesOrPdfs, 47),
-            new("copy-text", WheelMode.Tools, "tool.copyText", "\uF32C", ImagesOrPdfs, 48),
-            new("metadata", WheelMode.Tools, "tool.stripMetadata", "\uE78A",
+            new("cutout", WheelMode.Tools, "tool.removeBackground", Icons.Wand, Images, 45),
+            new("ocr", WheelMode.Tools, "tool.ocr", Icons.ScanText, ImagesOrPdfs, 47),
+            new("copy-text", WheelMode.Tools, "tool.copyText", Icons.Copy, ImagesOrPdfs, 48),
+            new("metadata", WheelMode.Tools, "tool.stripMetadata", Icons.LocationOff,
                 f => FormatMatrix.AllOf(f, FileKind.Image, FileKind.Pdf)
                      && f.All(p => FormatMatrix.ImageFormat(p) is "jpg" or "png" or "webp" or "pdf"), 50),
-            new("annotate", WheelMode.Tools, "tool.annotate", "\uE8D8", Images, 60, Editor: EditorKind.Annotate),
-            new("redact", WheelMode.Tools, "tool.redact", "\uE5F6", Images, 70, Editor: EditorKind.Redact),
-            new("background", WheelMode.Tools, "tool.background", "\uF2F8", Images, 85, new[]
+            new("annotate", WheelMode.Tools, "tool.annotate", Icons.Pen, Images, 60, Editor: EditorKind.Annotate),
+            new("redact", WheelMode.Tools, "tool.redact", Icons.EyeOff, Images, 70, Editor: EditorKind.Redact),
+            new("background", WheelMode.Tools, "tool.background", Icons.ColorBackground, Images, 85, new[]
             {
                 new OptionField("color", "tool.background.color", OptionKind.Choice, "#FFFFFF", new[]
                 {
@@ -77,8 +77,8 @@ public static class ActionRegistry
                 new OptionField("hex", "color.hex", OptionKind.Text, "#F5F0E6", PlaceholderKey: "color.hex.placeholder", VisibleWhen: ("color", "custom")),
                 new OptionField("padding", "tool.background.padding", OptionKind.Number, "0", Min: 0, Max: 50),
             }),
-            new("mono", WheelMode.Tools, "tool.grayscale", "\uF2BE", Images, 88),
-            new("watermark", WheelMode.Tools, "tool.watermark", "\uF6DD", Images, 89, new[]
+            new("mono", WheelMode.Tools, "tool.grayscale", Icons.CircleHalfFill, Images, 88),
+            new("watermark", WheelMode.Tools, "tool.watermark", Icons.Signature, Images, 89, new[]
             {
                 new OptionField("text", "tool.watermark.text", OptionKind.Text, "© Torlefen", PlaceholderKey: "tool.watermark.placeholder"),
                 new OptionField("position", "tool.watermark.position", OptionKind.Choice, "br", new[]
@@ -86,41 +86,41 @@ public static class ActionRegistry
                     C("br", "position.bottomRight"), C("bl", "position.bottomLeft"), C("center", "position.center"), C("tile", "position.tile"),
                 }),
             }),
-            new("gif", WheelMode.Tools, "tool.makeGIF", "\uF454", f => f.Count >= 2 && Images(f), 90, new[]
+            new("gif", WheelMode.Tools, "tool.makeGIF", Icons.Gif, f => f.Count >= 2 && Images(f), 90, new[]
             {
                 new OptionField("delay", "tool.makeGIF.delay", OptionKind.Choice, "0.5", new[] { C("0.2", "tool.makeGIF.fast"), C("0.5", "tool.makeGIF.normal"), C("1.0", "tool.makeGIF.slow") }),
                 new OptionField("size", "tool.makeGIF.size", OptionKind.Choice, "800", new[] { C("480", "tool.makeGIF.small"), C("800", "tool.makeGIF.medium"), C("1200", "tool.makeGIF.large") }),
             }),
-            new("merge", WheelMode.Tools, "tool.mergePDF", "\uF53E", f => f.Count >= 2 && ImagesOrPdfs(f) && f.Any(p => FormatMatrix.Kind(p) == FileKind.Pdf), 92),
-            new("split", WheelMode.Tools, "tool.splitPDF", "\uEB61", Pdfs, 93, new[]
+            new("merge", WheelMode.Tools, "tool.mergePDF", Icons.Merge, f => f.Count >= 2 && ImagesOrPdfs(f) && f.Any(p => FormatMatrix.Kind(p) == FileKind.Pdf), 92),
+            new("split", WheelMode.Tools, "tool.splitPDF", Icons.SplitVertical, Pdfs, 93, new[]
             {
                 new OptionField("mode", "tool.splitPDF.mode", OptionKind.Choice, "each", new[] { C("each", "tool.splitPDF.each"), C("ranges", "tool.splitPDF.ranges") }),
                 new OptionField("ranges", "tool.splitPDF.rangesField", OptionKind.Text, "1-2, 3-", PlaceholderKey: "tool.splitPDF.placeholder", VisibleWhen: ("mode", "ranges")),
             }),
             // media
-            new("video-compress", WheelMode.Tools, "tool.compress", "\uF166", f => FormatMatrix.All(f, FileKind.Video), 10,
+            new("video-compress", WheelMode.Tools, "tool.compress", Icons.ArrowMinimize, f => FormatMatrix.All(f, FileKind.Video), 10,
                 new[] { new OptionField("quality", "media.quality", OptionKind.Choice, "720", new[]
                 {
                     C("1080", "media.q1080"), C("720", "media.q720"), C("480", "media.q480"),
                 }) }),
-            new("audio-compress", WheelMode.Tools, "tool.compress", "\uF166", f => FormatMatrix.All(f, FileKind.Audio), 10,
+            new("audio-compress", WheelMode.Tools, "tool.compress", Icons.ArrowMinimize, f => FormatMatrix.All(f, FileKind.Audio), 10,
                 new[] { new OptionField("bitrate", "media.bitrate", OptionKind.Choice, "128", new[]
                 {
                     C("192", "media.kbps192"), C("128", "media.kbps128"), C("96", "media.kbps96"),
                 }) }),
-            new("trim", WheelMode.Tools, "media.trim", "\uF33B",
+            new("trim", WheelMode.Tools, "media.trim", Icons.Cut,
                 f => f.Count == 1 && FormatMatrix.AllOf(f, FileKind.Video, FileKind.Audio), 20,
                 new[]
                 {
                     new OptionField("start", "media.start", OptionKind.Text, "0:00", PlaceholderKey: "media.time.placeholder"),
                     new OptionField("end", "media.end", OptionKind.Text, "", PlaceholderKey: "media.time.placeholder"),
                 }),
-            new("extract-audio", WheelMode.Tools, "media.extractAudio", "\uE855", f => FormatMatrix.All(f, FileKind.Video), 30,
+            new("extract-audio", WheelMode.Tools, "media.extractAudio", Icons.MusicNote2, f => FormatMatrix.All(f, FileKind.Video), 30,
                 new[] { new OptionField("format", "media.audioFormat", OptionKind.Choice, "m4a", new[]
                 {
                     C("m4a", "media.m4a"), C("mp3", "media.mp3"),
                 }) }),
-            new("video-gif", WheelMode.Tools, "tool.makeGIF", "\uF454", f => f.Count == 1 && FormatMatrix.All(f, FileKind.Video), 40,
+            new("video-gif", WheelMode.Tools, "tool.makeGIF", Icons.Gif, f => f.Count == 1 && FormatMatrix.All(f, FileKind.Video), 40,
                 new[]
                 {
                     new OptionField("start", "media.start", OptionKind.Text, "0:00", PlaceholderKey: "media.time.placeholder"),
@@ -133,21 +133,21 @@ public static class ActionRegistry
                         C("480", "tool.makeGIF.small"), C("800", "tool.makeGIF.medium"),
                     }),
                 }),
-            new("checksum", WheelMode.Tools, "tool.checksum", "\uF57E", f => f.Count > 0, 950),
-            new("rename", WheelMode.Tools, "tool.rename", "\uF66A", f => f.Count >= 2, 940,
+            new("checksum", WheelMode.Tools, "tool.checksum", Icons.NumberSymbol, f => f.Count > 0, 950),
+            new("rename", WheelMode.Tools, "tool.rename", Icons.Rename, f => f.Count >= 2, 940,
                 new[]
                 {
                     new OptionField("pattern", "tool.rename.pattern", OptionKind.Text, "{name}-{n}", PlaceholderKey: "tool.rename.placeholder"),
                     new OptionField("start", "tool.rename.start", OptionKind.Number, "1", Min: 0, Max: 99999),
                 }),
-            new("zip", WheelMode.Tools, "zip", "\uF436", f => f.Count > 0, 960),
-            new("unzip", WheelMode.Tools, "unzip", "\uF42F", f => FormatMatrix.All(f, FileKind.Zip), 970),
+            new("zip", WheelMode.Tools, "zip", Icons.FolderZip, f => f.Count > 0, 960),
+            new("unzip", WheelMode.Tools, "unzip", Icons.FolderOpen, f => FormatMatrix.All(f, FileKind.Zip), 970),
             // Share ring
-            new("share", WheelMode.Share, "share", "\uF6B0", f => f.Count > 0, 10, AppHandled: true),
-            new("nearby", WheelMode.Share, "nearby", "\uF5EB", f => f.Count > 0, 20, AppHandled: true),
-            new("copy-path", WheelMode.Share, "copy-path", "\uF4E5", f => f.Count > 0, 30, AppHandled: true),
-            new("quick-compress", WheelMode.Share, "tool.compress", "\uF166", ImagesOrPdfs, 50),
-            new("quick-compress-video", WheelMode.Share, "tool.compress", "\uF166",
+            new("share", WheelMode.Share, "share", Icons.Share, f => f.Count > 0, 10, AppHandled: true),
+            new("nearby", WheelMode.Share, "nearby", Icons.PhoneLaptop, f => f.Count > 0, 20, AppHandled: true),
+            new("copy-path", WheelMode.Share, "copy-path", Icons.Link, f => f.Count > 0, 30, AppHandled: true),
+            new("quick-compress", WheelMode.Share, "tool.compress", Icons.ArrowMinimize, ImagesOrPdfs, 50),
+            new("quick-compress-video", WheelMode.Share, "tool.compress", Icons.ArrowMinimize,
                 f => FormatMatrix.All(f, FileKind.Video), 50),
         });
         return list.ToArray();

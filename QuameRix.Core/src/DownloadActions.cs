@@ -34,10 +34,10 @@ public static class DownloadActions
 
     public static readonly IReadOnlyList<ToolAction> All =
     [
-        new ToolAction("dl.video", WheelMode.Download, "dl.video", "\uf850", _ => true, 10, null, EditorKind.None, true),
-        new ToolAction("dl.mp3", WheelMode.Download, "dl.mp3", "\ue855", _ => true, 20, null, EditorKind.None, true),
-        new ToolAction("dl.audio", WheelMode.Download, "dl.audio", "\ueb43", _ => true, 30, null, EditorKind.None, true),
-        new ToolAction("dl.subs", WheelMode.Download, "dl.subs", "\uf2e3", _ => true, 40, null, EditorKind.None, true),
-        new ToolAction("dl.thumb", WheelMode.Download, "dl.thumb", "\uf489", _ => true, 50, null, EditorKind.None, true),
+        new ToolAction("dl.video", WheelMode.Download, "dl.video", Icons.VideoClip, _ => true, 10, null, EditorKind.None, true),
+        new ToolAction("dl.mp3", WheelMode.Download, "dl.mp3", Icons.MusicNote2, _ => true, 20, null, EditorKind.None, true),
+        new ToolAction("dl.audio", WheelMode.Download, "dl.audio", Icons.Speaker2, _ => true, 30, null, EditorKind.None, true),
+        new ToolAction("dl.subs", WheelMode.Download, "dl.subs", Icons.ClosedCaption, _ => true, 40, null, EditorKind.None, true),
+        new ToolAction("dl.thumb", WheelMode.Download, "dl.thumb", Icons.Image, _ => true, 50, null, EditorKind.None, true),
     ];
 }

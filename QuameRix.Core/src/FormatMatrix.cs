@@ -103,16 +103,16 @@ public static class FormatMatrix
     /// File-type glyph for a convert target — the single gesture, drawn.
     public static string Icon(string format) => format switch
     {
-        "pdf" => "\uF3AD",
-        "docx" => "\uF379",
-        "txt" => "\uE558",
-        "html" => "\uF2F0",
-        "md" => "\uED64",
-        "rtf" => "\uF39A",
-        "mp4" => "\uF84D",
-        "mp3" or "m4a" or "wav" or "flac" => "\uE855",
-        "gif" => "\uF454",
-        "ico" => "\uF134",
-        _ => "\uF489"
+        "pdf" => Icons.DocumentPdf,
+        "docx" => Icons.Document,
+        "txt" => Icons.DocumentText,
+        "html" => Icons.Code,
+        "md" => Icons.TextT,
+        "rtf" => Icons.DocumentOnePage,
+        "mp4" => Icons.Video,
+        "mp3" or "m4a" or "wav" or "flac" => Icons.MusicNote2,
+        "gif" => Icons.Gif,
+        "ico" => Icons.Apps,
+        _ => Icons.Image
     };
 }
