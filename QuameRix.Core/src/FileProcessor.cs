@@ -43,13 +43,13 @@ public sealed class FileProcessor
         if (action.AppHandled) throw new PlatformNotSupportedException("Handled by the Windows host");
         if (!action.Accepts(inputs) || inputs.Any(p => !File.Exists(p)))
             throw new ArgumentException("Unsupported or missing files");
-        var o = action.Resolve(options);
+        var resolved = action.Resolve(options);
         var outputs = new List<string>();
         try
         {
             // Run shares the outputs list with this method, so paths added inside it are visible
             // to the cleanup below even when the run throws halfway.
-            var run = new Run(this, inputs, naming, o, outputs, progress, cancellationToken);
+            var run = new Run(this, inputs, naming, resolved, outputs, progress, cancellationToken);
             var result = await run.Execute(actionId);
             progress?.Report(1);
             return result;
@@ -81,19 +81,19 @@ public sealed class FileProcessor
         private readonly FileProcessor owner;
         private readonly IReadOnlyList<string> inputs;
         private readonly OutputNaming naming;
-        private readonly Dictionary<string, string> o;
+        private readonly Dictionary<string, string> options;
         private readonly List<string> outputs;
         private readonly IProgress<double>? progress;
         private readonly CancellationToken token;
 
         public Run(FileProcessor owner, IReadOnlyList<string> inputs, OutputNaming naming,
-            Dictionary<string, string> o, List<string> outputs, IProgress<double>? progress,
+            Dictionary<string, string> options, List<string> outputs, IProgress<double>? progress,
             CancellationToken token)
         {
             this.owner = owner;
             this.inputs = inputs;
             this.naming = naming;
-            this.o = o;
+            this.options = options;
             this.outputs = outputs;
             this.progress = progress;
             this.token = token;
@@ -114,7 +114,7 @@ public sealed class FileProcessor
         /// Missing options read as an empty string, which several callers treat as "use the
         /// default".
         /// </summary>
-        private string Opt(string key) => o.GetValueOrDefault(key, "");
+        private string Opt(string key) => options.GetValueOrDefault(key, "");
 
         public async Task<ActionResult> Execute(string id)
         {
@@ -264,7 +264,7 @@ public sealed class FileProcessor
             {
                 case "resize":
                 {
-                    (int width, int height) = Imaging.ResizeTarget(bitmap.Width, bitmap.Height, o);
+                    (int width, int height) = Imaging.ResizeTarget(bitmap.Width, bitmap.Height, options);
                     return Imaging.Resize(bitmap, width, height);
                 }
                 case "rotate":
@@ -291,7 +291,7 @@ public sealed class FileProcessor
                     return Imaging.Annotate(bitmap, shapes);
                 }
                 case "background":
-                    return Imaging.AddBackground(bitmap, o);
+                    return Imaging.AddBackground(bitmap, options);
                 case "mono":
                     return Imaging.Mono(bitmap);
                 case "watermark":
@@ -574,14 +574,14 @@ public sealed class FileProcessor
             if (end > duration) end = duration;
             if (start >= end) throw new ActionException("media-trim-range");
             var kind = FormatMatrix.Kind(source);
-            var source_ext = FormatMatrix.ImageFormat(source);
+            var sourceFormat = FormatMatrix.ImageFormat(source);
             // Video is always trimmed to MP4; audio keeps its own format only when the engine can
             // write it and it is a known audio output, otherwise M4A.
             var container = kind == FileKind.Video
                 ? "mp4"
-                : engine.Outputs.Contains(source_ext)
-                  && MediaFormats.AudioOutputs.Contains(source_ext)
-                    ? source_ext
+                : engine.Outputs.Contains(sourceFormat)
+                  && MediaFormats.AudioOutputs.Contains(sourceFormat)
+                    ? sourceFormat
                     : "m4a";
             await Media("trimmed", container, MediaFormats.Profile(container, null), start, end);
         }
@@ -604,7 +604,7 @@ public sealed class FileProcessor
                 using var destination = naming.Reserve(inputs[0], "animated", "gif");
                 // Frames are requested at 10 per second, so each frame is shown for 10 hundredths
                 // of a second.
-                GifEncoder.Write(frames, destination.Stream, (int)Math.Round(10.0), edge, true);
+                GifEncoder.Write(frames, destination.Stream, 10, edge, true);
                 destination.Commit();
                 outputs.Add(destination.Path);
             }
@@ -673,8 +673,8 @@ public sealed class FileProcessor
 
             // The merged file is named after the first PDF input, or the first input when none is
             // a PDF.
-            var naming = inputs.FirstOrDefault(p => FormatMatrix.Kind(p) == FileKind.Pdf) ?? inputs[0];
-            using var destination = this.naming.Reserve(naming, "merged", "pdf");
+            var nameSource = inputs.FirstOrDefault(p => FormatMatrix.Kind(p) == FileKind.Pdf) ?? inputs[0];
+            using var destination = naming.Reserve(nameSource, "merged", "pdf");
             target.Save(destination.Stream, false);
             destination.Commit();
             return destination.Path;
@@ -700,8 +700,8 @@ public sealed class FileProcessor
                 for (var page = start; page <= end; page++) target.AddPage(source.Pages[page]);
                 // Page numbers in names are one-based: range (0, 2) gives "-p1-3.pdf", a single
                 // page 4 gives "-p5.pdf".
-                var target_name = start == end ? $"{baseName}-p{start + 1}.pdf" : $"{baseName}-p{start + 1}-{end + 1}.pdf";
-                using var destination = naming.ReserveNamed(folder, target_name);
+                var targetName = start == end ? $"{baseName}-p{start + 1}.pdf" : $"{baseName}-p{start + 1}-{end + 1}.pdf";
+                using var destination = naming.ReserveNamed(folder, targetName);
                 target.Save(destination.Stream, false);
                 destination.Commit();
                 token.ThrowIfCancellationRequested();
