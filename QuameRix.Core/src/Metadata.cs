@@ -68,25 +68,25 @@ public static class Metadata
         throw new InvalidDataException("Corrupt JPEG");
     }
 
-    static ushort U16(ReadOnlySpan<byte> s, ref bool little) => little ? BinaryPrimitives.ReadUInt16LittleEndian(s) : BinaryPrimitives.ReadUInt16BigEndian(s);
-    static uint U32(ReadOnlySpan<byte> s, ref bool little) => little ? BinaryPrimitives.ReadUInt32LittleEndian(s) : BinaryPrimitives.ReadUInt32BigEndian(s);
+    static ushort U16(ReadOnlySpan<byte> s, bool little) => little ? BinaryPrimitives.ReadUInt16LittleEndian(s) : BinaryPrimitives.ReadUInt16BigEndian(s);
+    static uint U32(ReadOnlySpan<byte> s, bool little) => little ? BinaryPrimitives.ReadUInt32LittleEndian(s) : BinaryPrimitives.ReadUInt32BigEndian(s);
 
     public static int ExifOrientation(ReadOnlySpan<byte> tiff)
     {
         // A TIFF header is 8 bytes; anything shorter reads as the default orientation 1.
         if (tiff.Length < 8) return 1;
         bool little = tiff[0] is (byte)'I';
-        uint directory = U32(tiff[4..], ref little);
+        uint directory = U32(tiff[4..], little);
         // Long math avoids overflow when the directory offset is near uint.MaxValue.
         if (directory + 2L > tiff.Length) return 1;
-        ushort count = U16(tiff[(int)directory..], ref little);
+        ushort count = U16(tiff[(int)directory..], little);
         for (int index = 0; index < count; index++) {
             int entry = (int)directory + 2 + index * 12;
             // A truncated directory stops the scan instead of reading past the payload.
             if (entry + 12 > tiff.Length) break;
             // Tag 274 is orientation; a SHORT value sits in the first two bytes of the value field
             // at entry + 8.
-            if (U16(tiff[entry..], ref little) is 274) { int orientation = U16(tiff[(entry + 8)..], ref little); return orientation is >= 1 and <= 8 ? orientation : 1; }
+            if (U16(tiff[entry..], little) is 274) { int orientation = U16(tiff[(entry + 8)..], little); return orientation is >= 1 and <= 8 ? orientation : 1; }
         }
         return 1;
     }

@@ -221,7 +221,7 @@ public static class PdfTools
         var height = image.Elements.GetInteger("/Height");
         // The 80 million pixel cap bounds the bitmap allocation and keeps width times height from
         // overflowing the int loop below.
-        if (width <= 0 || height <= 0 || (long)width * height > 80_000_000L)
+        if (width <= 0 || height <= 0 || (long)width * height > Imaging.MaxPixels)
         {
             return false;
         }
@@ -231,8 +231,8 @@ public static class PdfTools
         {
             PdfName name => name.Value,
             PdfArray { Elements: { Count: 1 } } array
-                when array.Elements[0] is PdfName w
-                    => w.Value,
+                when array.Elements[0] is PdfName single
+                    => single.Value,
             _ => null
         };
         var data = image.Stream.Value;
@@ -254,15 +254,15 @@ public static class PdfTools
                 }
                 bitmap = new SKBitmap(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Opaque));
                 var span = bitmap.GetPixelSpan();
-                var o = 0;
-                for (var i = 0; i < width * height; i++, o += 4)
+                var offset = 0;
+                for (var i = 0; i < width * height; i++, offset += 4)
                 {
-                    span[o] = raw[i * components];
+                    span[offset] = raw[i * components];
                     // Gray samples are copied into all three channels, so the output is always
                     // written as DeviceRGB.
-                    span[o + 1] = components == 3 ? raw[i * components + 1] : raw[i * components];
-                    span[o + 2] = components == 3 ? raw[i * components + 2] : raw[i * components];
-                    span[o + 3] = 255;
+                    span[offset + 1] = components == 3 ? raw[i * components + 1] : raw[i * components];
+                    span[offset + 2] = components == 3 ? raw[i * components + 2] : raw[i * components];
+                    span[offset + 3] = 255;
                 }
             }
             if (bitmap is null)

@@ -53,30 +53,30 @@ public static class TiffCodec
   tags.Add((338, 3, 1, 2));                 // extra sample = unassociated alpha
   tags.Add((339, 3, 4, bpsOffset + 8));
 
-  using var w2 = new BinaryWriter(output, System.Text.Encoding.ASCII, true);
-  w2.Write((byte)'I'); w2.Write((byte)'I');
-  w2.Write((ushort)42);
-  w2.Write(stripOffsets);
-  w2.Write(pixels);
+  using var writer = new BinaryWriter(output, System.Text.Encoding.ASCII, true);
+  writer.Write((byte)'I'); writer.Write((byte)'I');
+  writer.Write((ushort)42);
+  writer.Write(stripOffsets);
+  writer.Write(pixels);
   // This pad byte must match the one added to stripOffsets, or the header would point one byte
   // short of the IFD.
-  if (pixels.Length % 2 == 1) w2.Write((byte)0);
+  if (pixels.Length % 2 == 1) writer.Write((byte)0);
 
-  w2.Write((ushort)tags.Count);
+  writer.Write((ushort)tags.Count);
   // TIFF requires IFD entries in ascending tag order.
   foreach (var t in tags.OrderBy(x => x.Tag))
   {
-   w2.Write(t.Tag); w2.Write(t.Type); w2.Write(t.Count);
+   writer.Write(t.Tag); writer.Write(t.Type); writer.Write(t.Count);
    // A single short sits left-justified in the 4-byte value field, so it is written followed by
    // two zero bytes.
-   if (t.Type == 3 && t.Count == 1) { w2.Write((ushort)t.Value); w2.Write((ushort)0); }
-   else w2.Write(t.Value);
+   if (t.Type == 3 && t.Count == 1) { writer.Write((ushort)t.Value); writer.Write((ushort)0); }
+   else writer.Write(t.Value);
   }
-  w2.Write(0u);   // next IFD
+  writer.Write(0u);   // next IFD
   // This block must stay in step with bpsOffset: four BitsPerSample shorts, then four SampleFormat
   // shorts at bpsOffset + 8.
-  for (int i = 0; i < 4; i++) w2.Write((ushort)8);   // bits per sample
-  for (int i = 0; i < 4; i++) w2.Write((ushort)1);   // sample format: unsigned integer
+  for (int i = 0; i < 4; i++) writer.Write((ushort)8);   // bits per sample
+  for (int i = 0; i < 4; i++) writer.Write((ushort)1);   // sample format: unsigned integer
  }
 
  /// <summary>Reads the first IFD of a TIFF.</summary>
@@ -127,7 +127,7 @@ public static class TiffCodec
   int spp = (int)Tag(277, 1);
   uint pred = Tag(317, 1), planar = Tag(284, 1);
   // Caps the pixel count at 80 million so the byte buffers below stay bounded.
-  if (w <= 0 || h <= 0 || (long)w * h > 80_000_000)
+  if (w <= 0 || h <= 0 || (long)w * h > Imaging.MaxPixels)
    throw new InvalidDataException("Bad TIFF size");
 
   // Everything this codec does not handle: depths other than 8 bits,
@@ -207,15 +207,6 @@ public static class TiffCodec
    }
   }
   return bmp;
- }
-
- static byte[] Inflate(byte[] data)
- {
-  using var src = new MemoryStream(data);
-  using var z = new ZLibStream(src, CompressionMode.Decompress);
-  using var o = new MemoryStream();
-  z.CopyTo(o);
-  return o.ToArray();
  }
 
  /// <summary>
