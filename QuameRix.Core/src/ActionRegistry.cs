@@ -31,12 +31,10 @@ public static class ActionRegistry
         // the Order numbers in the Tools or Share rings.
         foreach (var target in FormatMatrix.AllTargets)
         {
-            // capture per iteration
-            var t = target;
             // Each convert action appears only when its own target is among the targets
             // FormatMatrix offers for the whole selection.
-            list.Add(new ToolAction("convert." + t, WheelMode.Convert, FormatMatrix.Label(t), FormatMatrix.Icon(t),
-                f => FormatMatrix.Targets(f).Contains(t), i++));
+            list.Add(new ToolAction("convert." + target, WheelMode.Convert, FormatMatrix.Label(target), FormatMatrix.Icon(target),
+                f => FormatMatrix.Targets(f).Contains(target), i++));
         }
 
         list.AddRange(new ToolAction[]

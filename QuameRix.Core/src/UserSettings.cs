@@ -112,8 +112,8 @@ public sealed class UserSettings
         // The three chords are checked together: each must be non-empty, use only Shift, Ctrl and
         // Alt, and differ from the other two, so Mode can never find two modes for one chord.
         var chords = new[] { ConvertKeys, ToolsKeys, ShareKeys };
-        bool bad(Modifiers k) => k == Modifiers.None || (k & ~(Modifiers.Shift | Modifiers.Ctrl | Modifiers.Alt)) != 0;
-        if (chords.Any(bad) || chords.Distinct().Count() != 3)
+        bool Bad(Modifiers k) => k == Modifiers.None || (k & ~(Modifiers.Shift | Modifiers.Ctrl | Modifiers.Alt)) != 0;
+        if (chords.Any(Bad) || chords.Distinct().Count() != 3)
         {
             throw new ArgumentException("modifier-conflict");
         }

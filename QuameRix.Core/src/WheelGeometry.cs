@@ -35,8 +35,7 @@ public static class WheelGeometry
         var layout = Layout(count);
         if (!rightToLeft) return layout;
         // Zero is kept as zero to avoid a negative zero on the vertical axis.
-        var mirrored = layout.Select(p => p with { X = p.X == 0 ? 0 : -p.X }).ToArray();
-        return mirrored;
+        return layout.Select(p => p with { X = p.X == 0 ? 0 : -p.X }).ToArray();
     }
 
     // Capacity is a page, not a layout. Ten petals fit as one ring;
