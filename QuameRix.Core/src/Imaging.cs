@@ -545,7 +545,7 @@ public static class Imaging
             using var builder = new SKTextBlobBuilder();
             builder.AddPositionedRun(
                 shaped.Codepoints.Select(static c => (ushort)c).ToArray(), font,
-                shaped.Points.Select(static p => new SKPoint(p.X, p.Y)).ToArray());
+                shaped.Points);
             using var blob = builder.Build();
             if (blob is not null) canvas.DrawText(blob, x, baseline, paint);
             // Runs are laid side by side, each one advancing x by its shaped width.
