@@ -5,19 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Microsoft.Win32;
 using QuameRix.Core;
-using DColor = System.Drawing.Color;
-using DBitmap = System.Drawing.Bitmap;
-using DCursor = System.Drawing.Point;
-using DIcon = System.Drawing.Icon;
-using DImage = System.Drawing.Image;
-using DRectangle = System.Drawing.Rectangle;
-using DFont = System.Drawing.Font;
-using DGraphics = System.Drawing.Graphics;
-using DTextFormat = System.Drawing.StringFormat;
-using DCopyPixelOperation = System.Drawing.CopyPixelOperation;
-using DImageFormat = System.Drawing.Imaging.ImageFormat;
-using DPixelFormat = System.Drawing.Imaging.PixelFormat;
-using DSmoothingMode = System.Drawing.Drawing2D.SmoothingMode;
 
 namespace QuameRix.Win;
 

@@ -1,14 +1,4 @@
 using System.Runtime.InteropServices;
-using DColor = System.Drawing.Color;
-using DBitmap = System.Drawing.Bitmap;
-using DCursor = System.Drawing.Point;
-using DIcon = System.Drawing.Icon;
-using DIconConverter = System.Drawing.IconConverter;
-using DTextFormat = System.Drawing.StringFormat;
-using DCopyPixelOperation = System.Drawing.CopyPixelOperation;
-using DImageFormat = System.Drawing.Imaging.ImageFormat;
-using DPixelFormat = System.Drawing.Imaging.PixelFormat;
-using DSmoothingMode = System.Drawing.Drawing2D.SmoothingMode;
 using QuameRix.Core;
 
 namespace QuameRix.Win;
