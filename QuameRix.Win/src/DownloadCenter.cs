@@ -11,7 +11,7 @@ using Microsoft.Win32;
 
 namespace QuameRix.Win;
 
-/// <summary>The tray's download half (§15.8): downloads.json, the clipboard catcher, the
+/// <summary>The tray's download half: downloads.json, the clipboard catcher, the
 /// protocol registration and single-instance handoff, queues and the after-queue list.</summary>
 sealed class DownloadCenter : IDisposable
 {
@@ -22,7 +22,7 @@ sealed class DownloadCenter : IDisposable
     HwndSource? clipboardWindow;
     string lastCopied = "";
     /// <summary>The queues the scheduler has allowed to run right now — a queue with a schedule
-    /// only runs inside its window (§15.6); the Main queue always runs.</summary>
+    /// only runs inside its window; the Main queue always runs.</summary>
     readonly HashSet<string> activeQueues = ["Main"];
     DownloadsWindow? window;
     readonly CancellationTokenSource stop = new();
@@ -79,7 +79,7 @@ sealed class DownloadCenter : IDisposable
     }
 
     /// <summary>A new job — from the Downloads window, the main window, the protocol, the
-    /// clipboard catcher or the extension. In manual queues it only waits (§15.2).</summary>
+    /// clipboard catcher or the extension. In manual queues it only waits.</summary>
     public DownloadJob Add(string url, DownloadKind? kind, string? queue = null, bool start = true)
     {
         var job = Manager.Add(url, Folder, app.Settings.CategoryFolders, kind, queue ?? "Main");
@@ -91,7 +91,7 @@ sealed class DownloadCenter : IDisposable
 
     public void Pump() => Manager.Pump();
 
-    /// <summary>One entry per episode of a playlist (§15.5), in the Main queue.</summary>
+    /// <summary>One entry per episode of a playlist, in the Main queue.</summary>
     public async Task<int> AddPlaylistAsync(string link, DownloadKind kind, CancellationToken token)
     {
         using var client = new DownloadClient(ActionRunner.Version, app.Settings.Language);
@@ -140,7 +140,7 @@ sealed class DownloadCenter : IDisposable
 
     // ----------------------------------------------------------------- queues and the schedule
 
-    /// <summary>Every 20 seconds: queues whose window opens/closes switch (§15.6); jobs still
+    /// <summary>Every 20 seconds: queues whose window opens/closes switch; jobs still
     /// downloading past their queue's stop time pause at the chunk boundary.</summary>
     void Schedule()
     {
@@ -189,7 +189,7 @@ sealed class DownloadCenter : IDisposable
                 SetSuspendState(false, false, false);
                 break;
             case AfterQueue.Shutdown:
-                // 60-second window with a cancel button (§15.6): shutdown /a aborts it.
+                // 60-second window with a cancel button: shutdown /a aborts it.
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("shutdown.exe")
                 { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "/s", "/t", "60" } });
                 // The cancel action runs shutdown /a, which aborts the pending 60-second shutdown.
@@ -215,7 +215,7 @@ sealed class DownloadCenter : IDisposable
     [DllImport("user32.dll")]
     static extern bool AllowSetForegroundWindow(int processId);
 
-    /// <summary>HKCU\Software\Classes\quamerix → this EXE (§2.7). Unregisters itself the
+    /// <summary>HKCU\Software\Classes\quamerix → this EXE. Unregisters itself the
     /// moment the settings switch goes off.</summary>
     static void RegisterProtocol()
     {
@@ -348,7 +348,7 @@ sealed class DownloadCenter : IDisposable
                 if (link == null || link == lastCopied) return;
                 lastCopied = link;
                 // A link from the platform list catches even without the format knowing it;
-                // anything else catches by its category (§10.4 case 1).
+                // anything else catches by its category.
                 if (Categories.Of(new Uri(link).AbsolutePath) == Category.General && Links.Service(link).Length == 0)
                     return;
                 // Service links are offered as video; other links leave the kind to the manager.

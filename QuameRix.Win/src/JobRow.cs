@@ -3,7 +3,7 @@ using QuameRix.Core;
 
 namespace QuameRix.Win;
 
-/// <summary>One list row: a view over the live job (§15.4).</summary>
+/// <summary>One list row: a view over the live job.</summary>
 sealed class JobRow(DownloadJob job, string language) : INotifyPropertyChanged
 {
     /// <summary>
@@ -33,7 +33,7 @@ sealed class JobRow(DownloadJob job, string language) : INotifyPropertyChanged
         ? (Strings.Has(error) ? Strings.Get(error, language) : error)
         : Strings.Get("dm.state." + job.State, language);
 
-    /// <summary>The date and time the job was added — seconds are noise in a list (§15.11).</summary>
+    /// <summary>The date and time the job was added — seconds are noise in a list.</summary>
     public string Added => Ltr(job.Added.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
     public string Folder => Ltr(job.Folder);
 
