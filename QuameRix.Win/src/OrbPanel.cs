@@ -108,13 +108,13 @@ internal sealed partial class OrbPanel : Window
 
         // Header: brand mark + wordmark on the left, settings + close on the right.
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
-        var close = MicaWindow.StudioButton("\uF36A", WinMedia.Brushes.Transparent, Navy.Muted);
+        var close = MicaWindow.StudioButton(Icons.Dismiss, WinMedia.Brushes.Transparent, Navy.Muted);
         close.FontFamily = GlassPalette.Icons;
         close.MinWidth = 32;
         close.Margin = new Thickness(0);
         close.Click += (_, _) => CloseAnimated();
         AutomationProperties.SetName(close, T("close"));
-        var settings = MicaWindow.StudioButton("\uF6AA", WinMedia.Brushes.Transparent, Navy.Muted);
+        var settings = MicaWindow.StudioButton(Icons.Settings, WinMedia.Brushes.Transparent, Navy.Muted);
         settings.FontFamily = GlassPalette.Icons;
         settings.MinWidth = 32;
         settings.Margin = new Thickness(0);
@@ -191,7 +191,7 @@ internal sealed partial class OrbPanel : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             Children =
             {
-                new TextBlock { Text = "\uF151", FontFamily = GlassPalette.Icons, FontSize = 22, Foreground = Navy.Accent, HorizontalAlignment = HorizontalAlignment.Center },
+                new TextBlock { Text = Icons.ArrowDownload, FontFamily = GlassPalette.Icons, FontSize = 22, Foreground = Navy.Accent, HorizontalAlignment = HorizontalAlignment.Center },
                 new TextBlock { Text = T("orb.drop"), Foreground = Navy.Muted, FontSize = 12.5, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Center },
             },
         };
@@ -274,7 +274,7 @@ internal sealed partial class OrbPanel : Window
             var file = Path.GetFileName(e.Outputs.FirstOrDefault() ?? e.Link ?? "");
             // Each row: run-again and show buttons on the right, the action and file name on the left.
             var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
-            var show = MicaWindow.StudioButton("\uF42F", WinMedia.Brushes.Transparent, Navy.Muted);
+            var show = MicaWindow.StudioButton(Icons.FolderOpen, WinMedia.Brushes.Transparent, Navy.Muted);
             show.FontFamily = GlassPalette.Icons;
             show.MinWidth = 30;
             show.Margin = new Thickness(0);
@@ -283,7 +283,7 @@ internal sealed partial class OrbPanel : Window
             show.IsEnabled = e.OutputsExist;
             show.ToolTip = T("show");
             show.Click += (_, _) => ResultToast.Reveal(e.Outputs[0], lang);
-            var repeat = MicaWindow.StudioButton("\uF13E", WinMedia.Brushes.Transparent, Navy.Muted);
+            var repeat = MicaWindow.StudioButton(Icons.ArrowClockwise, WinMedia.Brushes.Transparent, Navy.Muted);
             repeat.FontFamily = GlassPalette.Icons;
             repeat.MinWidth = 30;
             repeat.Margin = new Thickness(0);

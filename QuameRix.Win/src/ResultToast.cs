@@ -97,7 +97,7 @@ internal sealed partial class ResultToast : Window
             FontFamily = GlassPalette.Icons, FontSize = 20,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 14, 0),
-            Text = kind switch { Kind.Success => "\uF295", Kind.Error => "\uF3F2", _ => "\uF4A4" },
+            Text = kind switch { Kind.Success => Icons.Checkmark, Kind.Error => Icons.ErrorCircle, _ => Icons.Info },
             Foreground = GlassPalette.Frozen(
                 kind switch
                 {
@@ -112,7 +112,7 @@ internal sealed partial class ResultToast : Window
 
         // The close button carries an icon glyph and no text, so it gets an automation name of its
         // own.
-        var close = LinkButton("\uF36A", GlassPalette.Icons, 12,
+        var close = LinkButton(Icons.Dismiss, GlassPalette.Icons, 12,
             Color.FromArgb(179, 255, 255, 255));
         close.Click += (_, _) => Dismiss();
         AutomationLabel(close, Strings.Get("close", language));

@@ -226,18 +226,18 @@ internal sealed class SettingsWindow : MicaWindow
                 {
                     string id = action.Id;
                     DockPanel row = new() { Margin = new Thickness(0, 2, 0, 2) };
-                    Button star = IconButton("\uF710", T("favourite"), draft.Favourites.Contains(id) ? Navy.Gold : Look.Secondary);
+                    Button star = IconButton(Icons.Star, T("favourite"), draft.Favourites.Contains(id) ? Navy.Gold : Look.Secondary);
                     // Favourites act as a toggle: Remove returns false when the id was not a
                     // favourite, and only then is it added. The list is then rebuilt so the
                     // favourite order takes effect at once.
                     star.Click += (_, _) => { if (!draft.Favourites.Remove(id)) draft.Favourites.Add(id); Build(); };
-                    Button up = IconButton("\uF2B7", T("move-up"), Look.Secondary);
+                    Button up = IconButton(Icons.ChevronUp, T("move-up"), Look.Secondary);
                     // Move works on the list captured when this row was built. Build runs straight
                     // after every change, so that list always matches what is on screen. The
                     // result is stored under the mode's name, the same key the ordering reads back
                     // for this mode.
                     up.Click += (_, _) => { draft.PetalOrder[mode.ToString()] = PetalOrdering.Move(ordered, id, -1); Build(); };
-                    Button down = IconButton("\uF2A4", T("move-down"), Look.Secondary);
+                    Button down = IconButton(Icons.ChevronDown, T("move-down"), Look.Secondary);
                     down.Click += (_, _) => { draft.PetalOrder[mode.ToString()] = PetalOrdering.Move(ordered, id, 1); Build(); };
                     // Docked Right, each button sits left of the one added before it. Adding down,
                     // up, star gives star, up, down from left to right. The toggle is added last

@@ -765,7 +765,7 @@ internal sealed partial class WheelWindow : Window
 			ring.StrokeDashArray = null;
 			ring.Stroke = new SolidColorBrush(success ? GlassPalette.Selected : Color.FromRgb(248, 113, 113));
 			title.FontFamily = GlassPalette.Icons;
-			title.Text = success ? "\uF295" : "\uF3F2";
+			title.Text = success ? Icons.Checkmark : Icons.ErrorCircle;
 			title.FontSize = 30;
 			subtitle.Text = message;
 		}
