@@ -15,10 +15,10 @@ internal sealed class PetalHost : Grid
     /// <summary>
     /// The action is captured once and handed to each automation peer, which runs it on Invoke.
     /// </summary>
-    private readonly Action hf;
-    public PetalHost(Action invoke) { hf = invoke; }
+    private readonly Action invoke;
+    public PetalHost(Action invoke) { this.invoke = invoke; }
 
-    protected override AutomationPeer OnCreateAutomationPeer() => new Peer(this, hf);
+    protected override AutomationPeer OnCreateAutomationPeer() => new Peer(this, invoke);
 
     private sealed class Peer(PetalHost owner, Action run) : FrameworkElementAutomationPeer(owner), IInvokeProvider
     {
