@@ -3,8 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SkiaSharp;
-using Bm = System.Drawing.Bitmap;
-using Gfx = System.Drawing.Graphics;
+using Drawing = System.Drawing;
 
 namespace QuameRix.Win;
 
@@ -83,15 +82,15 @@ internal sealed class GlassBackdrop
         if (area.Width <= 0 || area.Height <= 0 || !SystemLook.Plan.Glass) return null;
         try
         {
-            using var source = new Bm(area.Width, area.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-            using (var gfx = Gfx.FromImage(source))
+            using var source = new Drawing.Bitmap(area.Width, area.Height, Drawing.Imaging.PixelFormat.Format32bppPArgb);
+            using (var gfx = Drawing.Graphics.FromImage(source))
                 gfx.CopyFromScreen(area.X, area.Y, 0, 0, new(area.Width, area.Height),
-                    System.Drawing.CopyPixelOperation.SourceCopy);
+                    Drawing.CopyPixelOperation.SourceCopy);
 
             // The Skia bitmap borrows these locked bits without copying them, so they must stay
             // locked until drawing has finished.
             var locked = source.LockBits(new(0, 0, area.Width, area.Height),
-                System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+                Drawing.Imaging.ImageLockMode.ReadOnly, Drawing.Imaging.PixelFormat.Format32bppPArgb);
             try
             {
                 var info = new SKImageInfo(area.Width, area.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
