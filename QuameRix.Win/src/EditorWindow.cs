@@ -29,7 +29,6 @@ internal sealed class EditorWindow : MicaWindow
     private Point _dragNow;
 
     private double _aspect; // 0 = free
-    private double _imageAspect;
 
     // The drawing tool and its pen
     private string _tool = "rect";
@@ -131,9 +130,7 @@ internal sealed class EditorWindow : MicaWindow
                         Foreground = Look.Foreground,
                         VerticalAlignment = VerticalAlignment.Center,
                     };
-                    // Copied to a local so each handler captures its own tool name.
-                    string k = kind;
-                    radio.Checked += (_, _) => _tool = k;
+                    radio.Checked += (_, _) => _tool = kind;
                     bar.Children.Add(radio);
                 }
 
@@ -142,8 +139,7 @@ internal sealed class EditorWindow : MicaWindow
                 foreach (var swatch in new[] { "#E53935", "#34D399", "#D4A84B", "#2B5BD7", "#FFFFFF", "#111111" })
                 {
                     var dot = new Button { Width = 24, Height = 24, Margin = new Thickness(3, 0, 3, 0), Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(swatch)), BorderBrush = Navy.Line2, ToolTip = swatch };
-                    string color = swatch;
-                    dot.Click += (_, _) => _color = color;
+                    dot.Click += (_, _) => _color = swatch;
                     bar.Children.Add(dot);
                 }
 
@@ -312,7 +308,7 @@ internal sealed class EditorWindow : MicaWindow
         // Stroke width is stored as a share of the shorter overlay side, so lines keep their
         // proportion when the window resizes. At the default 0.006 over a 500 px side, the stroke
         // is 3 px. It is never thinner than 1 px.
-        double stroke_w = Math.Max(1, s.Width * Math.Min(w, h));
+        double strokeWidth = Math.Max(1, s.Width * Math.Min(w, h));
 
         switch (s.Kind)
         {
@@ -329,7 +325,7 @@ internal sealed class EditorWindow : MicaWindow
                 else
                 {
                     shape.Stroke = stroke;
-                    shape.StrokeThickness = stroke_w;
+                    shape.StrokeThickness = strokeWidth;
                 }
                 Canvas.SetLeft(shape, r.X);
                 Canvas.SetTop(shape, r.Y);
@@ -339,10 +335,10 @@ internal sealed class EditorWindow : MicaWindow
             case "arrow":
                 if (s.Points.Length < 2) break;
                 Point from = P(s.Points[0]), to = P(s.Points[1]);
-                _overlay.Children.Add(new System.Windows.Shapes.Line { X1 = from.X, Y1 = from.Y, X2 = to.X, Y2 = to.Y, Stroke = stroke, StrokeThickness = stroke_w, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
+                _overlay.Children.Add(new System.Windows.Shapes.Line { X1 = from.X, Y1 = from.Y, X2 = to.X, Y2 = to.Y, Stroke = stroke, StrokeThickness = strokeWidth, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
                 // The head length is four stroke widths. Its two barbs sit at plus and minus π/7
                 // from the shaft, measured back from the tip.
-                double angle = Math.Atan2(to.Y - from.Y, to.X - from.X), head = stroke_w * 4;
+                double angle = Math.Atan2(to.Y - from.Y, to.X - from.X), head = strokeWidth * 4;
                 _overlay.Children.Add(new System.Windows.Shapes.Polygon
                 {
                     Fill = stroke,
@@ -360,7 +356,7 @@ internal sealed class EditorWindow : MicaWindow
                 {
                     Points = new PointCollection(s.Points.Select(P)),
                     Stroke = stroke,
-                    StrokeThickness = stroke_w,
+                    StrokeThickness = strokeWidth,
                     StrokeLineJoin = PenLineJoin.Round,
                     StrokeStartLineCap = PenLineCap.Round,
                     StrokeEndLineCap = PenLineCap.Round,
