@@ -161,7 +161,7 @@ sealed class DownloadCenter : IDisposable
                 foreach (var job in Manager.Jobs.Where(j => j.Queue == queue.Name && j.State == JobState.Paused))
                     Manager.Resume(job);
             }
-            if (schedule.NextStop(last) is { } stop1 && stop1 <= now)
+            if (schedule.NextStop(last) is { } end && end <= now)
             {
                 activeQueues.Remove(queue.Name);
                 // ToList takes a snapshot first, because pausing changes the jobs being

@@ -6,7 +6,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using QuameRix;
 using QuameRix.Core;
 
 namespace QuameRix.Win;

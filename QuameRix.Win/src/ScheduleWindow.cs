@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using QuameRix;
 using QuameRix.Core;
 
 namespace QuameRix.Win;
@@ -84,7 +83,7 @@ internal sealed class ScheduleWindow : MicaWindow
             // Disabling the toggle removes the schedule entirely. Changes are saved before Pump so
             // the queue runs with the new settings.
             queue.Schedule = enabled.IsChecked == true
-                ? new Schedule(from, to, boxes.Where(g => g.Box.IsChecked == true).Select(j => j.Day).ToArray(),
+                ? new Schedule(from, to, boxes.Where(b => b.Box.IsChecked == true).Select(b => b.Day).ToArray(),
                     afters[Math.Max(0, after.SelectedIndex)])
                 : null;
             center.Manager.Save();
