@@ -131,7 +131,7 @@ internal sealed class WicImageCodec : IPlatformImageCodec
         using var stream = await file.OpenReadAsync();
         var decoder = await BitmapDecoder.CreateAsync(stream);
         // A header check refuses oversized images before any pixels are decoded.
-        if ((long)decoder.OrientedPixelWidth * decoder.OrientedPixelHeight > 80_000_000L)
+        if ((long)decoder.OrientedPixelWidth * decoder.OrientedPixelHeight > Imaging.MaxPixels)
             throw new InvalidDataException("Image exceeds 80 megapixels");
         var bitmap = await decoder.GetSoftwareBitmapAsync(
             BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, new BitmapTransform(), ExifOrientationMode.RespectExifOrientation, ColorManagementMode.ColorManageToSRgb);
