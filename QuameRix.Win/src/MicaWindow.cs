@@ -79,17 +79,17 @@ internal class MicaWindow : Window
         var accent = GlassPalette.Selected;
         // Multiplies each channel and clamps to 0..255, so a factor above 1 saturates instead of
         // wrapping: with accent R 230, Shade(1.12) gives 257.6, clamped to 255.
-        Color Shade(double h) => Color.FromRgb(
-            (byte)Math.Clamp(accent.R * h, 0, 255),
-            (byte)Math.Clamp(accent.G * h, 0, 255),
-            (byte)Math.Clamp(accent.B * h, 0, 255));
+        Color Shade(double factor) => Color.FromRgb(
+            (byte)Math.Clamp(accent.R * factor, 0, 255),
+            (byte)Math.Clamp(accent.G * factor, 0, 255),
+            (byte)Math.Clamp(accent.B * factor, 0, 255));
         // Core AccentColors: default, +1 .., +3 .. -1 .., -3.
-        void Pair(ResourceKey colorKey, ResourceKey brushKey, Color j)
+        void Pair(ResourceKey colorKey, ResourceKey brushKey, Color color)
         {
             // Each accent level is written twice, as a Color under the colour key and as a frozen
             // brush under the brush key, because components can resolve either form.
-            resources[colorKey] = j;
-            resources[brushKey] = GlassPalette.Frozen(j);
+            resources[colorKey] = color;
+            resources[brushKey] = GlassPalette.Frozen(color);
         }
         Pair(SystemColors.AccentColorKey, SystemColors.AccentColorBrushKey, accent);
         Pair(SystemColors.AccentColorLight1Key, SystemColors.AccentColorLight1BrushKey, Shade(1.06));
@@ -156,7 +156,6 @@ internal class MicaWindow : Window
         Setter NamedSetter(DependencyProperty property, object value, string target)
         {
             var setter = new Setter(property, value);
-            setter.Value = value;
             setter.TargetName = target;
             return setter;
         }

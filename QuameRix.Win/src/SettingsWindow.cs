@@ -596,8 +596,7 @@ internal sealed class SettingsWindow : MicaWindow
         NoticeCards(panel);
         panel.Children.Add(MarkImage(72));
         panel.Children.Add(Heading("QuameRix", 26));
-        string version = typeof(SettingsWindow).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
-        panel.Children.Add(Body(T("version") + " " + version, secondary: true, size: 14));
+        panel.Children.Add(Body(T("version") + " " + ActionRunner.Version, secondary: true, size: 14));
         Button updates = PlainButton(T("upd.check"));
         updates.HorizontalAlignment = HorizontalAlignment.Center;
         updates.Margin = new Thickness(0, 4, 0, 12);

@@ -69,7 +69,6 @@ internal sealed partial class WheelWindow : Window
 		ShowActivated = false;
 		Topmost = true;
 		AllowDrop = !clickMode;
-		Title = "QuameRix";
 		FontFamily = GlassPalette.Text;
 		SizeToContent = SizeToContent.Manual;
 		Content = canvas;
@@ -696,7 +695,6 @@ internal sealed partial class WheelWindow : Window
 				Width = glassSize, Height = glassSize, CornerRadius = new CornerRadius(glassSize / 2),
 				Background = GlassPalette.CoreTint, BorderBrush = GlassPalette.CoreBorder, BorderThickness = new Thickness(1),
 			};
-			var body = coreTint;
 			var edge = new Border
 			{
 				Width = glassSize, Height = glassSize, CornerRadius = new CornerRadius(glassSize / 2),
@@ -714,7 +712,7 @@ internal sealed partial class WheelWindow : Window
 			text.Children.Add(subtitle);
 			Root.Children.Add(pulse);
 			Root.Children.Add(glass);
-			Root.Children.Add(body);
+			Root.Children.Add(coreTint);
 			Root.Children.Add(edge);
 			Root.Children.Add(ring);
 			Root.Children.Add(text);
