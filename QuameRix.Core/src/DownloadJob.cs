@@ -15,7 +15,7 @@ public sealed class DownloadJob
     public DownloadKind? ApiKind { get; set; }
     public string FileName { get; set; } = "";
     public string Folder { get; set; } = "";
-    public string Queue { get; set; } = "Main";
+    public string Queue { get; set; } = DownloadManager.MainQueue;
     public Category Category { get; set; }
     public JobState State { get; set; }
 

@@ -4,9 +4,9 @@ namespace QuameRix.Core;
 public sealed class DownloadQueue
 {
     /// <summary>
-    /// Jobs refer to their queue by this name (DownloadJob.Queue also defaults to "Main").
+    /// Jobs refer to their queue by this name (DownloadJob.Queue also defaults to it).
     /// </summary>
-    public string Name { get; set; } = "Main";
+    public string Name { get; set; } = DownloadManager.MainQueue;
 
     /// <summary>How many jobs may be running in this queue at the same time.</summary>
     public int MaxParallel { get; set; } = 3;
