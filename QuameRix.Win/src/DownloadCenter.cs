@@ -23,7 +23,7 @@ sealed class DownloadCenter : IDisposable
     string lastCopied = "";
     /// <summary>The queues the scheduler has allowed to run right now — a queue with a schedule
     /// only runs inside its window; the Main queue always runs.</summary>
-    readonly HashSet<string> activeQueues = ["Main"];
+    readonly HashSet<string> activeQueues = [DownloadManager.MainQueue];
     DownloadsWindow? window;
     readonly CancellationTokenSource stop = new();
     readonly Dictionary<string, DateTime> lastTick = [];
@@ -82,7 +82,7 @@ sealed class DownloadCenter : IDisposable
     /// clipboard catcher or the extension. In manual queues it only waits.</summary>
     public DownloadJob Add(string url, DownloadKind? kind, string? queue = null, bool start = true)
     {
-        var job = Manager.Add(url, Folder, app.Settings.CategoryFolders, kind, queue ?? "Main");
+        var job = Manager.Add(url, Folder, app.Settings.CategoryFolders, kind, queue ?? DownloadManager.MainQueue);
         // Starting a job opens its whole queue, even a scheduled one outside its window.
         if (start) { activeQueues.Add(job.Queue); Pump(); }
         ListChanged?.Invoke();
@@ -98,8 +98,8 @@ sealed class DownloadCenter : IDisposable
         var (title, entries) = await client.ListAsync(link, token);
         // Every episode goes to Main regardless of any queue choice, and Main is opened afterwards
         // so they start.
-        foreach (var (url, _) in entries) Manager.Add(url, Folder, app.Settings.CategoryFolders, kind, "Main");
-        activeQueues.Add("Main");
+        foreach (var (url, _) in entries) Manager.Add(url, Folder, app.Settings.CategoryFolders, kind, DownloadManager.MainQueue);
+        activeQueues.Add(DownloadManager.MainQueue);
         Pump();
         ListChanged?.Invoke();
         ResultToast.ShowMessage(app.Settings.Language,

@@ -123,7 +123,7 @@ internal sealed partial class WheelWindow : Window
 		Native.GetCursorPos(out w.anchor);
 		// No payload exists yet, so the backdrop is sampled for a ten-petal layout. Any real
 		// layout that follows then falls inside pixels already captured.
-		w.CaptureAround(w.anchor, WheelGeometry.WindowSize(WheelGeometry.Layout(10)));
+		w.CaptureAround(w.anchor, WheelGeometry.WindowSize(WheelGeometry.Layout(WheelGeometry.PageCapacity)));
 		w.LayoutCoreOnly(Strings.Get("mode." + mode.ToString().ToLowerInvariant(), language), Strings.Get("loading", language));
 		w.Show();
 		// The drag probe is not clamped, so it stays centred on the cursor even near a screen
